@@ -1,0 +1,5 @@
+namespace SixCrunch.Commodore.ByteBoiler
+{
+    /// <summary>Which ByteBoiler decoder variant matched.</summary>
+    internal enum ByteBoilerVariant { None, Base, Cpx, Scs }
+}
