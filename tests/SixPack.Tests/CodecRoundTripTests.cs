@@ -34,6 +34,16 @@ public class CodecRoundTripTests
     }
 
     [Theory]
+    [InlineData("deflate", 0)] [InlineData("zlib", 2)] [InlineData("gzip", 10)]
+    public void Empty_input_packs_to_a_stream_that_ends_in_a_final_block(string id, int body)
+    {
+        var codec = (CodecBase)Codec(id);
+        var packed = codec.PackBytes([]);
+        Assert.Equal(1, packed[body] & 1);   // BFINAL, the first bit of the DEFLATE body
+        Assert.Empty(codec.UnpackBytes(packed));
+    }
+
+    [Theory]
     [InlineData("lynx")] [InlineData("arc")] [InlineData("d64")] [InlineData("c64lha")] [InlineData("ark")]
     [InlineData("lbr")] [InlineData("spy")] [InlineData("zip")] [InlineData("adf")]
     public void Archives_keep_every_member(string id)
@@ -46,6 +56,19 @@ public class CodecRoundTripTests
         codec.Unpack(new Input(packed.Members.ToArray()), back, CodecOptions.None);
         Assert.Equal(files.Select(f => f.Item2), back.Members.Select(m => m.Data));
         Assert.StartsWith("B", back.Members[1].Name, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Theory]
+    [InlineData("c64lha", "lha")]   // the Amiga LHA reader checks each member's CRC-16
+    [InlineData("d64", "d64")]      // the empty member takes a block of its own
+    public void Archives_with_an_empty_member_read_back_through_a_checking_reader(string packer, string reader)
+    {
+        var files = new[] { ("EMPTY.PRG", Array.Empty<byte>()), ("A.PRG", Prg), ("B.SEQ", Text[..100]) };
+        var packed = new InMemoryOutput();
+        Codec(packer).Pack(new Input(files), packed, CodecOptions.None);
+        var back = new InMemoryOutput();
+        Codec(reader).Unpack(new Input(packed.Members.ToArray()), back, CodecOptions.None);
+        Assert.Equal(files.Select(f => f.Item2), back.Members.Select(m => m.Data));
     }
 
     internal sealed class Input(IEnumerable<(string Name, byte[] Data)> files) : ICodecInput

@@ -226,7 +226,7 @@ namespace SixCrunch.Commodore {
             /// <see cref="AllocBlock"/>.</summary>
             private void WriteInode(int track, int sector, byte[] buf, int size) {
                 int t = track, s = sector;
-                for (int o = 0; o < size; o += 254) {
+                for (int o = 0; o == 0 || o < size; o += 254) {   // an empty file still takes one block
                     int p = Off(t, s);
                     if (!AllocBlock(ref t, ref s)) throw new InvalidOperationException("D64 pack ran out of free blocks.");
                     if (o + 254 < size) {
@@ -284,7 +284,7 @@ namespace SixCrunch.Commodore {
                 int t = 19, s = 0;                                       // init allocation track
                 if (!FindNextFree(ref t, ref s)) throw new InvalidOperationException("D64 pack: disk full (no start block for file).");
                 _buf[entOff + 3] = (byte)t; _buf[entOff + 4] = (byte)s;
-                int sz = (data.Length + 253) / 254;
+                int sz = Math.Max(1, (data.Length + 253) / 254);
                 _buf[entOff + 30] = (byte)sz; _buf[entOff + 31] = (byte)(sz >> 8);
                 WriteInode(t, s, data, data.Length);
                 _buf[entOff + 2] = (byte)((byte)type | 0x80);

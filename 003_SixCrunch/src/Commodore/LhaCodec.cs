@@ -51,6 +51,8 @@ namespace SixCrunch.Commodore {
                 WriteU32(h, 7, data.Length); WriteU32(h, 11, data.Length);         // compressed = uncompressed
                 h[20] = 0x00; h[21] = (byte)fl;                                     // attribute, length
                 for (int i = 0; i < fl; i++) h[FixedHeader + i] = fname[i];
+                ushort crc = Amiga.RncCodec.Crc16(data, 0, data.Length);           // CRC-16 of the data, in the checksum
+                h[total] = (byte)crc; h[total + 1] = (byte)(crc >> 8);
                 int sum = 0;
                 for (int i = 2; i < total + 2; i++) sum += h[i];
                 h[1] = (byte)(sum & 0xFF);

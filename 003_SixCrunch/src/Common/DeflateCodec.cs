@@ -25,6 +25,7 @@ public sealed class DeflateCodec : CodecBase
     protected override void PackStream(Stream input, Stream output, CodecOptions options)
     {
         var data = ReadAll(input);
+        if (data.Length == 0) { output.Write(DeflateShared.EmptyBlock); return; }
         // leaveOpen keeps the caller's output open. Disposing the stream at the end of the method
         // writes the final DEFLATE block.
         using var def = new DeflateStream(output, DeflateShared.ParseLevel(options), leaveOpen: true);
@@ -52,6 +53,12 @@ internal static class DeflateShared
         AppliesToPack = true,
         AppliesToUnpack = false,
     };
+
+    /// <summary>
+    /// A final fixed-Huffman block holding only end-of-block: the raw DEFLATE of an empty input, which
+    /// <see cref="DeflateStream"/> leaves unwritten when it is given no bytes.
+    /// </summary>
+    public static byte[] EmptyBlock { get; } = [0x03, 0x00];
 
     /// <summary>
     /// The match ignores case, accepts a few aliases, and treats any unrecognised value as optimal

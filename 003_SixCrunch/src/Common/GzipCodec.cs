@@ -25,6 +25,9 @@ public sealed class GzipCodec : CodecBase, IDetectable
     protected override void PackStream(Stream input, Stream output, CodecOptions options)
     {
         var data = ReadAll(input);
+        // GZipStream writes nothing at all for no bytes: an empty member is the 10-byte header (no
+        // flags, no time, OS unknown), the empty DEFLATE block, and a CRC-32 and size of 0.
+        if (data.Length == 0) { output.Write([0x1F, 0x8B, 0x08, 0, 0, 0, 0, 0, 0, 0xFF, .. DeflateShared.EmptyBlock, 0, 0, 0, 0, 0, 0, 0, 0]); return; }
         // Disposing the stream at the end of the method writes the final block and the gzip
         // trailer into the caller's still-open output.
         using var gz = new GZipStream(output, DeflateShared.ParseLevel(options), leaveOpen: true);

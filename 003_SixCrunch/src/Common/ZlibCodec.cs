@@ -38,7 +38,8 @@ public sealed class ZlibCodec : CodecBase, IDetectable
         output.WriteByte(Flg);
         // The block must be disposed before the trailer is written, so the final DEFLATE block
         // comes ahead of the Adler-32 bytes.
-        using (var def = new DeflateStream(output, DeflateShared.ParseLevel(options), leaveOpen: true))
+        if (data.Length == 0) output.Write(DeflateShared.EmptyBlock);
+        else using (var def = new DeflateStream(output, DeflateShared.ParseLevel(options), leaveOpen: true))
             def.Write(data, 0, data.Length);
         var adler = DeflateShared.Adler32(data);
         // zlib stores Adler-32 big-endian, most significant byte first.
