@@ -465,68 +465,8 @@ info.SetHandler((FileInfo inp) =>
         for (int i = 0; i < stub.Length && stubMatch; i++) stubMatch = prg.Payload[i] == stub[i];
         if (stubMatch)
         {
-            // SFX file — identify decompressor from known opcode signatures
-            var offsets = new[] { 12 + 75, 12 + 53, 12 + 88 };
-            string algo = "unknown"; int decompStart = -1;
-            foreach (int offset in offsets)
-            {
-                int sigOff = offset;
-                if (sigOff + 2 <= prg.Payload.Length)
-                {
-                    byte b0 = prg.Payload[sigOff];
-                    if (b0 == 0xA0 && prg.Payload[sigOff + 1] == 0xFF)
-                    { algo = (prg.Payload[sigOff + 2] == 0x84) ? "ZX0" : "ZX0"; decompStart = sigOff; break; }
-                    // LZSA2 starts with LDY #0 then STY zp
-                    if (b0 == 0xA0 && prg.Payload[sigOff + 1] == 0x00
-                        && prg.Payload[sigOff + 2] == 0x84 && prg.Payload[sigOff + 3] == 0xFC)
-                    { algo = "LZSA2"; decompStart = sigOff; break; }
-                    // BB2 starts with LDX #0, then LDA #$80
-                    if (b0 == 0xA2 && prg.Payload[sigOff + 1] == 0x00 && prg.Payload[sigOff + 2] == 0xA9 && prg.Payload[sigOff + 3] == 0x80)
-                    { algo = "BB2"; decompStart = sigOff; break; }
-                    // RLE starts with LDY #0, then LDA (zp),Y
-                    if (b0 == 0xA0 && prg.Payload[sigOff + 1] == 0x00
-                        && prg.Payload[sigOff + 2] == 0xB1)
-                    { algo = "RLE"; decompStart = sigOff; break; }
-                }
-            }
-
             Console.WriteLine("type       SFX (BASIC stub: SYS 2061)");
-            Console.WriteLine($"algorithm  {algo}");
-            if (algo == "ZX0")
-            {
-                // Try forward and backward decompressor headers to find the stream start
-                foreach (int hdr in new[] { 12 + Decompressor.DecompSize, 65 + Zx0Cores.Forward.Size, 12 + DecompressorBackward.DecompBwdSize })
-                {
-                    // Each candidate header offset is tried in turn; an offset that fails to
-                    // parse, or yields an implausible size, falls through to the next.
-                    if (hdr >= prg.Payload.Length) continue;
-                    try
-                    {
-                        var stats = ZX0StreamAnalyzer.Analyze(prg.Payload[hdr..], false);
-                        // A plausible stream must expand to between 1 and 65535 bytes, the size of
-                        // the C64 address space.
-                        if (stats.DecompressedSize > 0 && stats.DecompressedSize < 65536)
-                        {
-                            Console.WriteLine($"  payload at +{hdr} ({prg.Payload.Length - hdr} bytes compressed):");
-                            stats.Print(Console.Out);
-                            return;
-                        }
-                    }
-                    catch { /* not a ZX0 stream */ }
-                }
-            }
-            else if (algo == "RLE" && decompStart >= 0)
-            {
-                // packed data follows the RLE decompressor core
-                int gbOffset = decompStart + RleCores.Forward.Size;
-                if (gbOffset < prg.Payload.Length)
-                {
-                    int compLen = prg.Payload.Length - gbOffset;
-                    var rleCompressed = prg.Payload[gbOffset..];
-                    var rleOut = RleDecompressor.Decompress(rleCompressed);
-                    Console.WriteLine($"  payload at +{gbOffset} ({compLen} bytes compressed → {rleOut.Length} bytes)");
-                }
-            }
+            PrintSfxStream(prg.Payload, 12);
             return;
         }
         else
@@ -545,19 +485,7 @@ info.SetHandler((FileInfo inp) =>
     {
         Console.WriteLine($"type       SFX (no BASIC stub, invoke via SYS {prg.LoadAddress})");
         stubless = true;
-        // Check decompressor signatures at the standard offsets
-        foreach (int off in new[] { 53, 75 })
-        {
-            if (off + 2 > prg.Payload.Length) continue;
-            if (prg.Payload[off] == 0xA0 && prg.Payload[off + 1] == 0xFF)
-            { Console.WriteLine($"algorithm  ZX0"); break; }
-            if (prg.Payload[off] == 0xA0 && prg.Payload[off + 1] == 0x00 && prg.Payload[off + 2] == 0xB1)
-            { Console.WriteLine($"algorithm  RLE"); break; }
-            if (prg.Payload[off] == 0xA0 && prg.Payload[off + 1] == 0x00 && prg.Payload[off + 2] == 0x84)
-            { Console.WriteLine($"algorithm  LZSA2"); break; }
-            if (prg.Payload[off] == 0xA2 && prg.Payload[off + 1] == 0x00 && prg.Payload[off + 2] == 0xA9)
-            { Console.WriteLine($"algorithm  BB2"); break; }
-        }
+        PrintSfxStream(prg.Payload, 0);
     }
 
     if (!stubless)
@@ -935,17 +863,19 @@ static PrgFile p2prg(string path, ushort? addrOverride)
 /// <summary>Detect the decompressor algorithm and the start of its packed stream.</summary>
 static (string Algo, int AlgoOffset) DetectAlgoFromPrgData(byte[] payload, int stubLen)
 {
-    // The same prefixes as the SFX layouts are tried, plus 66 for the backward core; the first
-    // four-byte signature match decides the algorithm.
+    // The same prefixes as the SFX layouts are tried, plus 66 for the backward core, each also with the
+    // 42 bytes --blank-screen inserts before the init's closing jmp; the first four-byte signature
+    // match decides the algorithm.
+    foreach (int blank in new[] { 0, 42 })
     foreach (int prefix in new[] { 75, 53, 88, 66 })
     {
-        int off = stubLen + prefix;
+        int off = stubLen + prefix + blank, op = stubLen;
         if (off + 4 > payload.Length) continue;
         // The effect layout (88) has the effect routine (length: operand 73) between core and data; the
         // in-place layout (53) reads its data behind a safety gap, where the init's read pointer
-        // (operands 20/24) points; operand 11 is the init's own address + 52.
-        int pad = prefix == 88 ? payload[off - 15] : prefix != 53 ? 0
-            : (payload[off - 33] | payload[off - 29] << 8) - (payload[off - 42] | payload[off - 41] << 8) - 1 - Zx0Cores.Forward.Size;
+        // (operands 20/24) points; operand 11 is the core's address - 1.
+        int pad = prefix == 88 ? payload[op + 73] : prefix != 53 ? 0
+            : (payload[op + 20] | payload[op + 24] << 8) - (payload[op + 11] | payload[op + 12] << 8) - 1 - Zx0Cores.Forward.Size;
         if (payload[off] == 0xA0 && payload[off + 1] == 0xFF && payload[off + 2] == 0x84 && payload[off + 3] == 0xFE)
         {
             int decompSize = Zx0Cores.Forward.Size + pad;
@@ -986,9 +916,25 @@ static (string Algo, int AlgoOffset) DetectAlgoFromPrgData(byte[] payload, int s
         // The backward core reads a reversed stream that fills the file behind the core and the
         // effect routine (length: operand 36 of the 66-byte init).
         else if (payload.AsSpan(off, 4).SequenceEqual(Zx0Cores.Backward.Code.AsSpan(0, 4)))
-            return ("zx0-backward", off + Zx0Cores.Backward.Size + (prefix == 66 ? payload[off - 30] : 0));
+            return ("zx0-backward", off + Zx0Cores.Backward.Size + (prefix == 66 ? payload[op + 36] : 0));
     }
     return ("unknown", -1);
+}
+
+/// <summary>Prints an SFX's algorithm and, for zx0 and rle, where its stream sits and what it holds.</summary>
+static void PrintSfxStream(byte[] payload, int stubLen)
+{
+    var (algo, off) = DetectAlgoFromPrgData(payload, stubLen);
+    Console.WriteLine($"algorithm  {algo.ToUpperInvariant()}");
+    if (algo.StartsWith("zx0"))
+    {
+        // The backward stream is a classic one stored reversed.
+        var stream = algo == "zx0" ? payload[off..] : payload[off..].Reverse().ToArray();
+        Console.WriteLine($"  payload at +{off} ({stream.Length} bytes compressed):");
+        ZX0StreamAnalyzer.Analyze(stream, false).Print(Console.Out);
+    }
+    else if (algo == "rle")
+        Console.WriteLine($"  payload at +{off} ({payload.Length - off} bytes compressed → {RleDecompressor.Decompress(payload[off..]).Length} bytes)");
 }
 
 /// <summary>Decompress a compressed stream with the specified algorithm.</summary>

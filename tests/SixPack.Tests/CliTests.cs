@@ -151,20 +151,43 @@ public class CliTests : IDisposable
     }
 
     [Theory]
-    [InlineData("zx0")]
-    [InlineData("rle")]
-    public void Source_assembles_and_rebuilds_the_input_in_the_emulator(string algo)
+    [InlineData("zx0", null)]
+    [InlineData("rle", "--blank-screen")]
+    public void Source_assembles_and_rebuilds_the_input_in_the_emulator(string algo, string? option)
     {
         if (!Has64tass()) return;
         var input = MakePrg("in.prg");
-        Assert.Equal(0, Run("source", "in.prg", "-a", algo, "-o", "full.asm").Rc);
+        Assert.Equal(0, Run(["source", "in.prg", "-a", algo, "-o", "full.asm", .. option is null ? [] : new[] { option }]).Rc);
         // The listing has no origin of its own: place it with a wrapper, as a project including it would.
         File.WriteAllText(P("main.asm"), "*= $C000\n.include \"full.asm\"\n");
         Assert.Equal(0, Run6asm("main.asm", "main.bin"));
         var emu = new C64Emulator();
         emu.LoadRam(0xC000, File.ReadAllBytes(P("main.bin")));
+        emu.Ram[1] = 0x37;                                       // as BASIC leaves it
+        var banks = new List<byte>();
+        emu.WriteWatch = (addr, _) => { if (addr == 0xD011) banks.Add(emu.Ram[1]); };
         Assert.True(emu.Run(0xC000, 0x0810));
         Assert.Equal(input, emu.Ram[0x0801..(0x0801 + input.Length)]);
+        // $D011 is only reached with I/O banked in: $01 bit 2 set and bits 0-1 not both clear.
+        Assert.Equal(option is null ? 0 : 2, banks.Count);
+        Assert.All(banks, b => Assert.True((b & 4) != 0 && (b & 3) != 0, $"$01 = ${b:X2}"));
+    }
+
+    [Theory]
+    [InlineData("zx0", "--blank-screen --effect border-cycle", 0x1000)]
+    [InlineData("lzsa2", "--blank-screen", 0x1000)]
+    [InlineData("rle", "--blank-screen", 0xF800)]                      // in place
+    [InlineData("bb2", "--blank-screen --effect border-cycle", 0xF800)]
+    [InlineData("zx0", "--backward --blank-screen --effect border-cycle", 0xC000)]
+    public void Info_and_unpack_find_the_stream_of_each_sfx_layout(string algo, string options, int load)
+    {
+        var input = MakePrg("in.prg", (ushort)load);
+        Assert.Equal(0, Run(["sfx", "in.prg", "-a", algo, .. options.Split(' '), "-o", "out.prg"]).Rc);
+        Assert.Equal(0, Run("unpack", "out.prg", "-o", "back.prg").Rc);
+        Assert.Equal(File.ReadAllBytes(P("in.prg")), File.ReadAllBytes(P("back.prg")));
+        var info = Run("info", "out.prg").Out;
+        Assert.Contains($"algorithm  {algo.ToUpperInvariant()}", info);
+        if (algo is "zx0" or "rle") Assert.Contains($"→ {input.Length} bytes", info);
     }
 
     [Fact]

@@ -430,13 +430,14 @@ public static class AsmWriter
         // Interrupts stay off while $01 holds $34. The exit bank and cli below undo both before
         // the jump.
         w.WriteLine("                sei");
-        w.WriteLine("                lda #$34");
-        w.WriteLine("                sta $01");
+        // The screen is blanked while I/O is still banked in: with $34 in $01 the store would go to RAM.
         if (options.BlankScreen)
         {
             w.WriteLine("                lda #$00");
             w.WriteLine("                sta $D011");
         }
+        w.WriteLine("                lda #$34");
+        w.WriteLine("                sta $01");
         w.WriteLine($"                lda #<{dataBlockLabel}");
         w.WriteLine($"                sta <{srcptrSym}");
         w.WriteLine($"                lda #>{dataBlockLabel}");
