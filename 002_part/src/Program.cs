@@ -869,13 +869,13 @@ static (string Algo, int AlgoOffset) DetectAlgoFromPrgData(byte[] payload, int s
     foreach (int blank in new[] { 0, 42 })
     foreach (int prefix in new[] { 75, 53, 88, 66 })
     {
-        int off = stubLen + prefix + blank, op = stubLen;
+        int off = stubLen + prefix + blank;
         if (off + 4 > payload.Length) continue;
         // The effect layout (88) has the effect routine (length: operand 73) between core and data; the
         // in-place layout (53) reads its data behind a safety gap, where the init's read pointer
         // (operands 20/24) points; operand 11 is the core's address - 1.
-        int pad = prefix == 88 ? payload[op + 73] : prefix != 53 ? 0
-            : (payload[op + 20] | payload[op + 24] << 8) - (payload[op + 11] | payload[op + 12] << 8) - 1 - Zx0Cores.Forward.Size;
+        int pad = prefix == 88 ? payload[stubLen + 73] : prefix != 53 ? 0
+            : (payload[stubLen + 20] | payload[stubLen + 24] << 8) - (payload[stubLen + 11] | payload[stubLen + 12] << 8) - 1 - Zx0Cores.Forward.Size;
         if (payload[off] == 0xA0 && payload[off + 1] == 0xFF && payload[off + 2] == 0x84 && payload[off + 3] == 0xFE)
         {
             int decompSize = Zx0Cores.Forward.Size + pad;
@@ -916,7 +916,7 @@ static (string Algo, int AlgoOffset) DetectAlgoFromPrgData(byte[] payload, int s
         // The backward core reads a reversed stream that fills the file behind the core and the
         // effect routine (length: operand 36 of the 66-byte init).
         else if (payload.AsSpan(off, 4).SequenceEqual(Zx0Cores.Backward.Code.AsSpan(0, 4)))
-            return ("zx0-backward", off + Zx0Cores.Backward.Size + (prefix == 66 ? payload[op + 36] : 0));
+            return ("zx0-backward", off + Zx0Cores.Backward.Size + (prefix == 66 ? payload[stubLen + 36] : 0));
     }
     return ("unknown", -1);
 }
