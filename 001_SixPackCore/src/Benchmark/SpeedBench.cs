@@ -18,8 +18,8 @@ public static class SpeedBench
     {
         var prg = new PrgFile(0x4000, data);
         var opts = new BuildOptions { Algorithm = algorithm, Effort = 9 };
-        // Source and destination are both the load address, with $080D as the entry point once
-        // unpacking finishes.
+        // The output goes to the load address, which is also the sys the core jumps to once
+        // unpacking finishes; the decompressor itself sits at $080D.
         byte[] decomp = Decompressor.GetPatched(prg.LoadAddress, prg.LoadAddress, 0x080D, core);
         var sfx = SfxBuilder.Build(prg, decomp, opts);
 

@@ -267,10 +267,13 @@ public sealed class C64Emulator
             case 0x9D: Write((ushort)(FetchWord()+_x), _a); break;                          // ABS,X
             case 0x99: Write((ushort)(FetchWord()+_y), _a); break;                          // ABS,Y
             case 0x8D: Write(FetchWord(), _a); break;                                       // ABS
+            case 0x95: Write((byte)(Fetch()+_x), _a); break;                                // ZP,X
 
             // ── STX / STY ────────────────────────────────────────────────────
             case 0x86: Write(Fetch(), _x); break;                         // ZP
             case 0x84: Write(Fetch(), _y); break;                         // ZP
+            case 0x8E: Write(FetchWord(), _x); break;                     // STX ABS
+            case 0x8C: Write(FetchWord(), _y); break;                     // STY ABS
 
             // ── Transfers ────────────────────────────────────────────────────
             case 0xAA: _x=_a; SetNZ(_x); break;   // TAX
@@ -312,6 +315,7 @@ public sealed class C64Emulator
             case 0xC9: { byte m=Fetch(); _fC=_a>=m; _fZ=_a==m; _fN=((_a-m)&0x80)!=0; } break;
             case 0xE0: { byte m=Fetch(); _fC=_x>=m; _fZ=_x==m; _fN=((_x-m)&0x80)!=0; } break;
             case 0xC0: { byte m=Fetch(); _fC=_y>=m; _fZ=_y==m; _fN=((_y-m)&0x80)!=0; } break;
+            case 0xC5: { byte m=Read(Fetch()); _fC=_a>=m; _fZ=_a==m; _fN=((_a-m)&0x80)!=0; } break;  // CMP ZP
 
             // ── Flags ────────────────────────────────────────────────────────
             case 0x38: _fC=true;  break;   // SEC
@@ -333,10 +337,16 @@ public sealed class C64Emulator
             case 0x09: _a|=Fetch();      SetNZ(_a); break;   // ORA #
             case 0x29: _a&=Fetch();      SetNZ(_a); break;   // AND #
             case 0x49: _a^=Fetch();      SetNZ(_a); break;   // EOR #
+            case 0x05: _a|=Read(Fetch()); SetNZ(_a); break;  // ORA ZP
+            case 0x25: _a&=Read(Fetch()); SetNZ(_a); break;  // AND ZP
+            case 0x45: _a^=Read(Fetch()); SetNZ(_a); break;  // EOR ZP
+            case 0x0D: _a|=Read(FetchWord()); SetNZ(_a); break;  // ORA ABS
+            case 0x2D: _a&=Read(FetchWord()); SetNZ(_a); break;  // AND ABS
 
             // ── Arithmetic ───────────────────────────────────────────────────
             case 0x69: { int r=_a+Fetch()+(_fC?1:0);           _fC=r>0xFF; _a=(byte)r; SetNZ(_a); } break;  // ADC #
             case 0x65: { int r=_a+Read(Fetch())+(_fC?1:0);     _fC=r>0xFF; _a=(byte)r; SetNZ(_a); } break;  // ADC ZP
+            case 0x6D: { int r=_a+Read(FetchWord())+(_fC?1:0); _fC=r>0xFF; _a=(byte)r; SetNZ(_a); } break;  // ADC ABS
             // C is the inverted borrow: set when the result did not go below zero. Example: A=5,
             // m=7 with C set gives −2, so C is cleared and A=$FE.
             case 0xE9: { int r=_a-Fetch()-(_fC?0:1);           _fC=r>=0;   _a=(byte)r; SetNZ(_a); } break;  // SBC #
@@ -354,12 +364,20 @@ public sealed class C64Emulator
             // We do not special-case returns — Run's exit at PC == exitPc
             // catches every stub termination.
             case 0x4C: _pc=FetchWord(); break;                             // JMP abs
+            // The pointer's high byte comes from the same page, as on the NMOS 6502: JMP ($12FF) reads $12FF and $1200.
+            case 0x6C: { var a=FetchWord(); _pc=(ushort)(Read(a)|(Read((ushort)((a&0xFF00)|((a+1)&0xFF)))<<8)); } break; // JMP (abs)
             // The return address pushed is the address of the high operand byte (that is, the JSR
             // address + 2), high byte first, as the 6502 does it.
             case 0x20: { byte lo=Fetch(); Push((byte)(_pc>>8)); Push((byte)(_pc & 0xFF)); byte hi=Fetch(); _pc=(ushort)(lo|(hi<<8)); } break; // JSR
             // Adds 1 to the popped address to undo JSR pushing the last operand byte rather than
             // the next instruction.
             case 0x60: { byte lo=Pop(); byte hi=Pop(); _pc=(ushort)((lo|(hi<<8))+1); } break;            // RTS
+            case 0x40: {
+                byte p=Pop(); _fN=(p&0x80)!=0; _fV=(p&0x40)!=0;
+                _fD=(p&0x08)!=0; _fI=(p&0x04)!=0; _fZ=(p&0x02)!=0; _fC=(p&0x01)!=0;
+                byte lo=Pop(); byte hi=Pop(); _pc=(ushort)(lo|(hi<<8));
+                break;                                      // RTI
+            }
             case 0xEA: break; // NOP
 
             // PC has already moved past the opcode, so the message reports _pc-1.
