@@ -182,4 +182,25 @@ public class AmigaArchiveTests
         Assert.Equal(module, Assert.Single(Unpack("mmcmp", packed)).Data);
         Assert.Equal("mmcmp", FirstDetected(packed));
     }
+
+    // ---- ADF: a name past 30 characters is stored cut, and hashed and matched as stored ----
+
+    [Fact]
+    public void Adf_long_names_sit_once_in_the_hash_slot_of_their_stored_name()
+    {
+        string dir = new('D', 34), file = "a_file_name_longer_than_thirty_chars";
+        var packed = new InMemoryOutput();
+        CodecRegistry.Default.ById("adf")!.Pack(new CodecRoundTripTests.Input(
+            new[] { (dir + "/A", new byte[] { 1 }), (dir + "/B", new byte[] { 2 }), (file, new byte[] { 3 }) }), packed, CodecOptions.None);
+        var img = packed.Members[0].Data;
+        int BE(int o) => img[o] << 24 | img[o + 1] << 16 | img[o + 2] << 8 | img[o + 3];
+        foreach (var name in new[] { dir[..30], file[..30] })
+        {
+            int h = name.Length, n = 0;
+            foreach (char c in name) h = (h * 13 + char.ToUpperInvariant(c)) & 0x7FF;
+            for (int b = BE(880 * 512 + 24 + h % 72 * 4); b != 0; b = BE(b * 512 + 496))   // root slot, hash_next
+                n += Encoding.ASCII.GetString(img, b * 512 + 433, img[b * 512 + 432]) == name ? 1 : 0;
+            Assert.Equal(1, n);
+        }
+    }
 }

@@ -117,10 +117,11 @@ namespace SixCrunch.Amiga
             if (!visited.Add(dirBlock))
                 yield break;                                 // hostile self-reference
 
+            var seen = new HashSet<int>();                   // hash_next looping back
             for (int slot = 0; slot < HtSize; slot++)
             {
                 int b = BE(img, dirBlock * BSIZE + 24 + slot * 4);
-                while (b > 0 && b < img.Length / BSIZE)
+                while (b > 0 && b < img.Length / BSIZE && seen.Add(b))
                 {
                     int off = b * BSIZE;
                     int secType = BE(img, off + BSIZE - 4);
@@ -161,7 +162,7 @@ namespace SixCrunch.Amiga
             {
                 int b = link;
                 int off = b * BSIZE;
-                int count = BE(img, off + 8);
+                int count = Math.Min(BE(img, off + 8), MaxDataBlk);
                 for (int i = 0; i < count && written < size; i++)
                 {
                     int dataBlock = BE(img, off + 24 + (MaxDataBlk - 1 - i) * 4);
@@ -273,6 +274,7 @@ namespace SixCrunch.Amiga
 
             public int EnsureDir(int parentBlock, string name)
             {
+                name = name.Length > 30 ? name.Substring(0, 30) : name;   // hash and match what is stored
                 int existing = FindEntry(parentBlock, name, StUserDir);
                 if (existing != 0)
                     return existing;
@@ -291,6 +293,7 @@ namespace SixCrunch.Amiga
 
             public void WriteFile(int parentBlock, string name, byte[] body)
             {
+                name = name.Length > 30 ? name.Substring(0, 30) : name;   // hash what is stored
                 int header = Alloc();
 
                 int perBlock = _ffs ? BSIZE : OfsDataBytes;
