@@ -62,7 +62,7 @@ namespace SixCrunch.Amiga
         private static bool IsNewFormat(byte[] data, uint packedSize)
         {
             if (data.Length <= HeaderSize) return false;
-            int endpos = (int)packedSize + 11;
+            long endpos = packedSize + 11L;
             // A probe byte past the data or with its top bit clear counts as new format without
             // the CRC test.
             if (endpos >= data.Length) return true;

@@ -79,6 +79,7 @@ namespace SixCrunch.Amiga
                 if (t != 0 && t != 1) break;
                 int ps = longHdr ? (int)BE32(src, p + 4) : BE16(src, p + 4);
                 int us = longHdr ? (int)BE32(src, p + 8) : BE16(src, p + 6);
+                if (ps < 0 || ps > maxEnd) throw new InvalidDataException("XPK: chunk packed size out of range.");
                 // Checking the running total on every chunk stops the sum early, before it can
                 // overflow, once it exceeds decLength.
                 if (us < 0 || (declared += us) > decLength) throw new InvalidDataException("XPK: decompressed size mismatch.");
@@ -104,8 +105,8 @@ namespace SixCrunch.Amiga
                     int ps = longHdr ? (int)BE32(src, pos + 4) : BE16(src, pos + 4);
                     ps = (ps + 3) & ~3;                // chunks are 4-byte aligned
                     pos += hdr + ps;
+                    if (pos >= maxEnd) break;      // the chunks fill the packed size without an end marker
                 }
-                // Re-checked here because the loop walks past the chunk that ended the pre-pass.
                 if (pos + hdr > src.Length) throw new InvalidDataException("XPK: chunk header past end.");
                 int packedSize = longHdr ? (int)BE32(src, pos + 4) : BE16(src, pos + 4);
                 int unpackedSize = longHdr ? (int)BE32(src, pos + 8) : BE16(src, pos + 6);

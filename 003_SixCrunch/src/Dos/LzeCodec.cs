@@ -73,7 +73,10 @@ public sealed class LzeCodec : CodecBase
 
         int first = input.ReadByte();
         if (first < 0)
+        {
+            if (uncomplen > 0) throw new EndOfStreamException("truncated LZE stream (first byte).");
             return;             // no payload
+        }
         output.WriteByte((byte)first);
         win[r] = (byte)first;
         r = (r + 1) & NMask;

@@ -149,6 +149,7 @@ public sealed class LzexeCodec : CodecBase, IDetectable
                 else
                 {
                     int longLen = reader.GetByte();
+                    if (reader.Overrun) continue;           // zeros read past the end are no end mark; the loop's check throws
                     if (longLen == 0) break;                // end-of-stream mark
                     // A length byte of 1 is a no-op token that produces nothing.
                     if (longLen == 1) continue;             // nop
