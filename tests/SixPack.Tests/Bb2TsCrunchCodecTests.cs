@@ -45,6 +45,14 @@ public class Bb2TsCrunchCodecTests
     }
 
     [Fact]
+    public void Bb2_stream_cut_short_fails_instead_of_growing_without_end()
+    {
+        var codec = (CodecBase)CodecRegistry.Default.ById("bb2")!;
+        var packed = codec.PackBytes(Make(2));
+        Assert.Throws<InvalidDataException>(() => codec.UnpackBytes(packed[..^8]));
+    }
+
+    [Fact]
     public void SixPack_bb2_algorithm_round_trips_and_reports_surplus()
     {
         var data = Make(5);

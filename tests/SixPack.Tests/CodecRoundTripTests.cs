@@ -33,6 +33,19 @@ public class CodecRoundTripTests
         }
     }
 
+    [Fact]
+    public void Lzsa2_round_trips_a_run_past_two_16_bit_matches_and_an_offset_past_32767()
+    {
+        var codec = (CodecBase)Codec("lzsa2");
+        var data = new byte[140000];
+        Assert.Equal(data, codec.UnpackBytes(codec.PackBytes(data)));
+        // Effort 200 searches 51200 bytes back, so the repeat is found 34000 bytes back.
+        var far = new byte[34000];
+        new Random(1).NextBytes(far);
+        far = [.. far, .. far[..1000]];
+        Assert.Equal(far, codec.UnpackBytes(codec.PackBytes(far, CodecOptions.None.With("effort", "200"))));
+    }
+
     [Theory]
     [InlineData("deflate", 0)] [InlineData("zlib", 2)] [InlineData("gzip", 10)]
     public void Empty_input_packs_to_a_stream_that_ends_in_a_final_block(string id, int body)

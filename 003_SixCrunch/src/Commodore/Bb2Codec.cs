@@ -65,7 +65,7 @@ public sealed class Bb2Codec : CodecBase, IInPlaceSurplus
         var data = ReadAll(input);
         if (data.Length == 0)
         {
-            // The decoder reads zero bits past the end and would never meet the end marker.
+            // Empty is the packed form of empty input, which has no end marker.
             return;
         }
 

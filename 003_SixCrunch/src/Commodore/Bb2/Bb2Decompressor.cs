@@ -86,8 +86,8 @@ internal static class Bb2Decompressor
             {
                 if (_pos >= _data.Length)
                 {
-                    // Past the end, bits read as 0 and bytes as 0 instead of throwing.
-                    return 0;
+                    // A stream cut short never reaches its end marker.
+                    throw new InvalidDataException("BB2: stream ended before the end marker");
                 }
 
                 _bits = _data[_pos++];
@@ -104,7 +104,7 @@ internal static class Bb2Decompressor
         {
             if (_pos >= _data.Length)
             {
-                return 0;
+                throw new InvalidDataException("BB2: stream ended before the end marker");
             }
 
             return _data[_pos++];

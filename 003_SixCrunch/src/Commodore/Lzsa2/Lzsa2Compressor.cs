@@ -37,7 +37,7 @@ internal static class Lzsa2Compressor
             {
                 // The source of the repeat candidate is pos - prevOffset, which is never negative
                 // because prevOffset was a valid offset at an earlier, smaller pos.
-                int repLen = MatchLength(data, pos, pos - prevOffset, data.Length - pos);
+                int repLen = MatchLength(data, pos, pos - prevOffset, Math.Min(data.Length - pos, MaxOffset));
                 // On a tie the repeat offset wins, because a repeat match writes no offset bytes.
                 if (repLen >= MinMatch && repLen >= bestMatchLen)
                 {

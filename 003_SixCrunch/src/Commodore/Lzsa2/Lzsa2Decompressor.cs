@@ -152,9 +152,9 @@ internal static class Lzsa2Decompressor
 
             // --- Copy match ---
             int mOff = matchOff & 0xFFFF;
-            // Offsets are stored as negative 16-bit values; casting to short gives the backward
-            // distance, e.g. 0xFFFD becomes -3.
-            int signedOff = (short)(ushort)mOff;
+            // Offsets are stored as negative 16-bit values; taking 65536 off gives the backward
+            // distance, e.g. 0xFFFD becomes -3 and 0x0001 becomes -65535.
+            int signedOff = mOff - 0x10000;
             int srcPos = output.Count + signedOff;
             if (srcPos < 0)
             {
