@@ -84,6 +84,19 @@ public class CodecRoundTripTests
         Assert.Equal(files.Select(f => f.Item2), back.Members.Select(m => m.Data));
     }
 
+    [Fact]
+    public void Lynx_skips_the_side_sector_of_a_rel_member_by_its_blocks()
+    {
+        var files = new[] { ("R.REL", Text[..2000]), ("B.PRG", Text[..100]) };
+        var packed = new InMemoryOutput();
+        Codec("lynx").Pack(new Input(files), packed, CodecOptions.None);
+        var lnx = packed.Members[0].Data;
+        lnx[lnx.AsSpan().IndexOf("R\r 0 "u8) + 3] = (byte)'9';   // record length 9: 223 records in 8 blocks
+        var back = new InMemoryOutput();
+        Codec("lynx").Unpack(new Input([("", lnx)]), back, CodecOptions.None);
+        Assert.Equal(files.Select(f => f.Item2), back.Members.Select(m => m.Data));
+    }
+
     internal sealed class Input(IEnumerable<(string Name, byte[] Data)> files) : ICodecInput
     {
         public IReadOnlyList<CodecMember> Members { get; } =

@@ -273,20 +273,20 @@ public sealed class LynxCodec : CodecBase
             long size = e.Size;
             int blocks = 0;
 
-            // REL files are preceded by side-sector blocks: one block per 120 data blocks of
-            // records, skipped before the body.
-            if (e.Type == CbmFileType.Rel && e.RecordLength > 0)
+            // REL files are preceded by side-sector blocks: one block per 120 data blocks,
+            // counted in the entry's blocks, skipped before the body.
+            if (e.Type == CbmFileType.Rel)
             {
-                int coefficient = (int)((size + e.RecordLength - 1L) / e.RecordLength);
-                coefficient = (coefficient + 119) / 120;
+                int coefficient = (e.Blocks + 120) / 121;
                 offset += 254L * coefficient;
+                size -= 254L * coefficient;
             }
 
             blocks += (int)((size + 254L - 1L) / 254L);
 
-            // The last member takes all remaining bytes, because the standalone form gives it no
+            // In the standalone form the last member takes all remaining bytes, because it has no
             // exact size.
-            if (i == entries.Count - 1)
+            if (mode == 1 && i == entries.Count - 1)
             {
                 size = cb > offset ? cb - offset : 0;
             }

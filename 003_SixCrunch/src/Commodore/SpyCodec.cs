@@ -167,8 +167,8 @@ public sealed class SpyCodec : CodecBase
             image[rec + 28] = (byte)(sectors & 0xFF);
             image[rec + 29] = (byte)((sectors >> 8) & 0xFF);
 
-            // Data: whole 254-byte sectors, tail zero-padded.
-            int dataBlocks = (size + SD - 1) / SD;
+            // Data: the record's sectors, tail zero-padded.
+            int dataBlocks = sectors;
             dataBytes.Write(body, 0, size);
             for (int p = size; p < dataBlocks * SD; ++p)
             {
@@ -318,9 +318,9 @@ public sealed class SpyCodec : CodecBase
         {
             var f = files[i];
             long size = f.Size;
-            // The offset advances by sectors computed from the directory size, so a record with
-            // size 0 adds no data sectors, matching Pack.
-            int blocksLocal = (int)((size + 254L - 1L) / 254L);
+            // The offset advances by sectors computed from the directory size, at least the one
+            // sector the directory counts for an empty file, matching Pack.
+            int blocksLocal = (int)Math.Max(1L, (size + 254L - 1L) / 254L);
 
             // A body that runs past the end of the image is clipped to the bytes that remain.
             if (size > 0 && offset + size > cb)

@@ -27,7 +27,7 @@ public sealed class ZooCodec : CodecBase, IDetectable
     {
         RequireCapability(Descriptor.Capabilities.CanUnpack, "unpack");
         byte[] arc = ReadAll(SingleMemberOf(input).Stream);
-        if (arc.Length < 24 || ReadU32(arc, 20) != ArchiveMagic)
+        if (arc.Length < 28 || ReadU32(arc, 20) != ArchiveMagic)
             throw new InvalidDataException("not a ZOO archive (magic 0xFDC4A7DC missing at offset 0x14).");
 
         // Offset 24 holds the position of the first directory entry; entries chain forward.
@@ -139,8 +139,9 @@ public sealed class ZooCodec : CodecBase, IDetectable
         var outp = new byte[sizorg];
         // siznow can be over- or under-reported by broken writers; clamp to both
         // the output buffer and the bytes actually present in the archive.
-        int n = Math.Min(sizorg, Math.Min(siznow, data.Length - posdat));
-        Array.Copy(data, posdat, outp, 0, n);
+        int n = Math.Max(0, Math.Min(sizorg, Math.Min(siznow, data.Length - posdat)));
+        if (n > 0)
+            Array.Copy(data, posdat, outp, 0, n);
         return outp;
     }
 

@@ -104,7 +104,7 @@ static class ExplodingFormat
         if (at2 < 0) return null;
 
         // the first JMP after the relocation loop gives the run address; without one it is the relocation target.
-        int jmp = Find(mem, at2, Math.Min(winHi + 16, 0xFFFD), new byte[] { 0x4C });
+        int jmp = Find(mem, at2 + 11, Math.Min(winHi + 16, 0xFFFD), new byte[] { 0x4C });
         p.RunAddress = jmp >= 0 ? mem[jmp + 1] | (mem[jmp + 2] << 8) : p.RelocDest;
         return p;
     }
