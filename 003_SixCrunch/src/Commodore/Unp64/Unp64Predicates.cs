@@ -48,9 +48,9 @@ namespace SixCrunch.Commodore.Unp64
                 if (B(mem, m - matches, 0x8A)) matches++;
                 // This guards against the lowest compared byte falling below address 0.
                 if (m - matches - 3 < 0) continue;
-                bool v302 = Same(mem, m - matches - 1, m - matches - 3)
-                            && Same(mem, m - matches - 2, m - matches);
-                return new Unp64PredicateHit(v302 ? "Exomizer v3.0" : "Exomizer v3.02+", 10, 4);
+                bool v30 = Same(mem, m - matches - 1, m - matches - 3)
+                           && Same(mem, m - matches - 2, m - matches);
+                return new Unp64PredicateHit(v30 ? "Exomizer v3.0" : "Exomizer v3.02+", 10, 4);
             }
             return null;
         }
