@@ -133,8 +133,8 @@ namespace SixCrunch.Commodore.TimeCruncher
                         int len = 2;
                         while (idx - len >= 0 && idx - len + d <= n - 1 && t[idx - len] == t[idx - len + d] && len < 255)
                             len++;
-                        // the match may not overlap the bytes it copies
-                        if (d < len) continue;
+                        // the match may not overlap the bytes it copies, so it is cut to d
+                        if (d < len) len = d;
                         int back = d - 1;
                         // The 2-byte match form has only WOff2 bits, and it is checked against
                         // 255.

@@ -170,8 +170,8 @@ namespace SixCrunch.Commodore.TimeCruncher
             bool sevenWidth = widths.Count == 7;
             if (widths.Count != 9 && !sevenWidth)
             { error = $"unsupported Time Cruncher v3 grammar ({widths.Count} width fields)."; return false; }
-            // The 9-width form steps dest once more at the end unless its long-literal width is 10
-            // and its long-length width is 8.
+            // The 9-width form starts its output at dest itself unless its long-literal width is 10
+            // and its long-length width is 8 (the TC3.3 core), which starts at dest + 1.
             bool noDestStep = !sevenWidth && (widths[3] != 10 || widths[8] != 8);
             int wLitShort = widths[2], wLitLong = widths[3];
             int wShort = 0, wFar = 0, wNear = 0, wDist = 0, wLenMid, wLenLong;

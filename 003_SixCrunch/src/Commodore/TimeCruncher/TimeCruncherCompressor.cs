@@ -202,8 +202,8 @@ namespace SixCrunch.Commodore.TimeCruncher
                             while (j - extent >= 0 && j - extent + dist <= n - 1
                                    && t[j - extent] == t[j - extent + dist] && extent < 255)
                                 extent++;
-                            // The source must not overlap the bytes being produced.
-                            if (dist < extent) continue;   // self-reference/gap
+                            // The source must not overlap the bytes being produced, so the match is cut to dist.
+                            if (dist < extent) extent = dist;
                             // A 2-byte match has only the short form, which needs dist - 2 <= 255.
                             if (extent == 2 && dist - 2 > 255) continue;
                             // Strictly longer wins, so ties keep the nearer source.
