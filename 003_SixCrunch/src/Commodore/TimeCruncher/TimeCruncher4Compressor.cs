@@ -139,7 +139,7 @@ namespace SixCrunch.Commodore.TimeCruncher
                 else em.Bits(0, 1);
                 EmitMatch(em, m.A, m.B);
             }
-            EmitEof(em);
+            em.Bits(0, 1); EmitEof(em);
         }
         private static void EmitLiteral(Emitter em, List<byte> lits)
         {
@@ -186,8 +186,9 @@ namespace SixCrunch.Commodore.TimeCruncher
         }
         private static void EmitEof(Emitter em)
         {
-            // The end marker is a long-length match whose length is zero.
-            em.Bits(0, 1); em.Bits(1, 1); em.Bits(1, 1); em.Bits(1, 1); em.Bits(1, 1); em.Bits(0, 8);
+            // The end marker is a long-length match whose length is zero; like any match, it
+            // follows a literal run or a 0 flag.
+            em.Bits(1, 1); em.Bits(1, 1); em.Bits(1, 1); em.Bits(1, 1); em.Bits(0, 8);
         }
 
         // ------------------------------------------------------------------
@@ -209,6 +210,10 @@ namespace SixCrunch.Commodore.TimeCruncher
             m[2103] = (byte)(relocEnd & 0xFF); m[2104] = (byte)(relocEnd >> 8);
             m[2463] = 0xBA; m[2464] = 0x09;
             m[2466] = (byte)(relocDst & 0xFF); m[2467] = (byte)(relocDst >> 8);
+            // The decruncher stops when it would read below relocDst, and the stub sets BASIC's
+            // end of program ($2D/$2E) to dest0.
+            m[2380] = (byte)(relocDst - 1); m[2394] = (byte)((relocDst - 1) >> 8);
+            m[2089] = (byte)(dest0 & 0xFF); m[2093] = (byte)(dest0 >> 8);
 
             // The stream is stored reversed so the decoder, which reads downwards, meets it in the
             // order it was written.
