@@ -22,16 +22,6 @@ public class TimeCruncher4Tests
 
         var emu = new C64Emulator();
         emu.LoadRam(0x0801, packed.AsSpan(2));
-        // C64Emulator has no BIT abs, STY abs or CPY zp; each is done in an opcode it has, just
-        // before the decruncher runs it.
-        emu.PCWatch = pc =>
-        {
-            var r = emu.Ram;
-            if (pc == 0x0347) { r[0x0347] = 0x4C; r[0x0348] = 0x4A; r[0x0349] = 0x03; }   // BIT skip: JMP $034A
-            if (pc == 0x0348) { r[0x0348] = 0xA0; r[0x0349] = 0x7B; }                       // LDY #$7B
-            if (pc == 0x034A) { r[0x0364] = emu.Y; r[0x034A] = 0x4C; r[0x034B] = 0x4D; }   // STY $0364: JMP $034D
-            if (pc == 0x039E) { r[0x039E] = 0xC0; r[0x039F] = r[0xA9]; }                    // CPY $A9: CPY #
-        };
         Assert.True(emu.Run(0x080D, 0x0801));
         Assert.Equal(prg[2..], emu.Ram[0x0801..(0x07FF + prg.Length)]);
         Assert.Equal(0x0801, emu.Ram[0xFC] | emu.Ram[0xFD] << 8);   // nothing written below the program

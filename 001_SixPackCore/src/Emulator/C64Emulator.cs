@@ -193,7 +193,9 @@ public sealed class C64Emulator
         t[0x06]=5; t[0x26]=5; t[0x46]=5; t[0x66]=5;
         // CMP/CPX/CPY
         t[0xC9]=2; t[0xE0]=2; t[0xC0]=2;
-        t[0xC5]=3;
+        t[0xC5]=3; t[0xC4]=3;
+        // BIT ABS
+        t[0x2C]=4;
         // Flags: SEC/CLC/SEI/CLI
         t[0x38]=2; t[0x18]=2; t[0x78]=2; t[0x58]=2;
         // Branches: 3 (taken, no page crossing)
@@ -316,6 +318,8 @@ public sealed class C64Emulator
             case 0xE0: { byte m=Fetch(); _fC=_x>=m; _fZ=_x==m; _fN=((_x-m)&0x80)!=0; } break;
             case 0xC0: { byte m=Fetch(); _fC=_y>=m; _fZ=_y==m; _fN=((_y-m)&0x80)!=0; } break;
             case 0xC5: { byte m=Read(Fetch()); _fC=_a>=m; _fZ=_a==m; _fN=((_a-m)&0x80)!=0; } break;  // CMP ZP
+            case 0xC4: { byte m=Read(Fetch()); _fC=_y>=m; _fZ=_y==m; _fN=((_y-m)&0x80)!=0; } break;  // CPY ZP
+            case 0x2C: { byte m=Read(FetchWord()); _fZ=(_a&m)==0; _fN=(m&0x80)!=0; _fV=(m&0x40)!=0; } break;  // BIT ABS
 
             // ── Flags ────────────────────────────────────────────────────────
             case 0x38: _fC=true;  break;   // SEC
