@@ -222,7 +222,8 @@ namespace SixCrunch.Amiga
             foreach (var member in input.Members)
             {
                 var data = ReadAll(member.Stream);
-                var parts = member.Name.Replace('\\', '/').Split('/');
+                // Each name is cut to the 30 characters stored, so it is hashed and matched as stored.
+                var parts = member.Name.Replace('\\', '/').Split('/').Select(p => p.Length > 30 ? p.Substring(0, 30) : p).ToArray();
                 int dir = vol.RootBlock;
                 for (int i = 0; i < parts.Length - 1; i++)
                     if (parts[i].Length > 0)
@@ -274,7 +275,6 @@ namespace SixCrunch.Amiga
 
             public int EnsureDir(int parentBlock, string name)
             {
-                name = name.Length > 30 ? name.Substring(0, 30) : name;   // hash and match what is stored
                 int existing = FindEntry(parentBlock, name, StUserDir);
                 if (existing != 0)
                     return existing;
@@ -293,7 +293,6 @@ namespace SixCrunch.Amiga
 
             public void WriteFile(int parentBlock, string name, byte[] body)
             {
-                name = name.Length > 30 ? name.Substring(0, 30) : name;   // hash what is stored
                 int header = Alloc();
 
                 int perBlock = _ffs ? BSIZE : OfsDataBytes;
