@@ -184,7 +184,7 @@ sfx.SetHandler(ctx =>
         var decompBwd = algoPair.Backward;
 
         // Load all input PRGs
-        var prgs = parsed.Select(p => p2prg(p.Path, p.AddrOverride)).ToArray();
+        var prgs = parsed.Select(p => LoadPrg(p.Path, p.AddrOverride)).ToArray();
 
         // Parse --fill (byte val, default 0)
         byte fillByte = fillStr is not null ? (byte)ParseAddress(fillStr, 0) : (byte)0x00;
@@ -318,7 +318,7 @@ chain.SetHandler(ctx =>
     byte exitBank = bankStr is not null ? (byte)ParseAddress(bankStr, 0x37) : (byte)0x37;
 
     var inputSpecs = inputs.Select(p => ParseInputSpec(p)).ToArray();
-    var prgs       = inputSpecs.Select(s => p2prg(s.Path, s.AddrOverride)).ToArray();
+    var prgs       = inputSpecs.Select(s => LoadPrg(s.Path, s.AddrOverride)).ToArray();
 
     // Build stages: the last stage uses --sys when given; every other entry
     // is sniffed from its BASIC SYS line or falls back to its load address.
@@ -388,13 +388,13 @@ mem.SetHandler(ctx =>
     var opts  = new BuildOptions { Effort = effort, Classic = classic,
         Verbose = verbose ? Console.Out : null, Algorithm = algo };
 
-    var input_p   = PrgFile.Load(input.FullName);
-    var packAddr  = ParseAddress(packAddrStr, input_p.LoadAddress);
-    var result    = MemBuilder.Build(input_p.Payload, packAddr, opts);
+    var inputPrg  = PrgFile.Load(input.FullName);
+    var packAddr  = ParseAddress(packAddrStr, inputPrg.LoadAddress);
+    var result    = MemBuilder.Build(inputPrg.Payload, packAddr, opts);
 
     var outPath   = ResolveOutputPath(output, input, ".mem.prg");
     result.Save(outPath);
-    PrintSummary(input.Name, outPath, input_p.Payload.Length, result.ToBytes().Length);
+    PrintSummary(input.Name, outPath, inputPrg.Payload.Length, result.ToBytes().Length);
 });
 root.AddCommand(mem);
 
@@ -428,16 +428,16 @@ level.SetHandler(ctx =>
     var opts     = new BuildOptions { Effort = effort, Classic = classic,
         Verbose = verbose ? Console.Out : null, Algorithm = algo };
     var prgs      = inputs.Select(f => PrgFile.Load(f.FullName)).ToList();
-    var (archAddr, entries) = LevelBuilder.Build(prgs, opts);
+    var (archive, entries) = LevelBuilder.Build(prgs, opts);
 
     var outPath = ResolveOutputPath(output, inputs[0], ".lvl.prg");
     // The archive address only sets the load address of the saved file; LevelBuilder builds the
     // blob without it.
-    new PrgFile(ParseAddress(archAddrS, 0x0801), archAddr).Save(outPath);
+    new PrgFile(ParseAddress(archAddrS, 0x0801), archive).Save(outPath);
 
-    // Re-output for summary (archAddr is already blob bytes)
+    // Re-output for summary
     Console.WriteLine($"level: {inputs.Length} file(s) → {Path.GetFileName(ResolveOutputPath(output, inputs[0], ".lvl.prg"))}  " +
-        $"({prgs.Sum(p => p.Payload.Length)} → {archAddr.Length} bytes, {entries.Length} entries)");
+        $"({prgs.Sum(p => p.Payload.Length)} → {archive.Length} bytes, {entries.Length} entries)");
 });
 root.AddCommand(level);
 
@@ -503,14 +503,14 @@ asmOut.AddAlias("-o");
 
 var asmOrg  = new Option<string?>("--org", () => "0x0100", "Origin address for decompressor");
 var asmZp   = new Option<string?>("--zp",  "Zero-page base address  [default: $F8]");
-var asmExit = new Option<string?>("--bank", "Exit banking value  [default: $37]");
+var asmBank = new Option<string?>("--bank", "Exit banking value  [default: $37]");
 var asmMode = new Option<string?>("--exit", () => "rts", "Exit mode: rts (subroutine) or jmp (jump to --sys)");
 var asmSys  = new Option<string?>("--sys", "JMP target when --exit=jmp");
 
 asm.AddOption(asmOut);
 asm.AddOption(asmOrg);
 asm.AddOption(asmZp);
-asm.AddOption(asmExit);
+asm.AddOption(asmBank);
 asm.AddOption(asmMode);
 asm.AddOption(asmSys);
 asm.AddOption(algorithmOpt);
@@ -527,7 +527,7 @@ asm.SetHandler(ctx =>
     var writer  = output is not null ? new StreamWriter(output.FullName) : Console.Out;
     // zx0 has the full routine with origin, exit bank and exit mode; the others write their own.
     try   { if (algo.Name == "zx0") AsmWriter.WriteDecompressor(writer, ParseAddress(ctx.ParseResult.GetValueForOption(asmOrg), 0x0100), zp,
-                (byte)ParseAddress(ctx.ParseResult.GetValueForOption(asmExit), 0x37), ctx.ParseResult.GetValueForOption(asmMode) ?? "rts",
+                (byte)ParseAddress(ctx.ParseResult.GetValueForOption(asmBank), 0x37), ctx.ParseResult.GetValueForOption(asmMode) ?? "rts",
                 ParseAddress(ctx.ParseResult.GetValueForOption(asmSys), 0)); else algo.WriteDecompressorSource(writer, zp); }
     finally { if (output is not null) writer.Dispose(); }
 
@@ -828,9 +828,9 @@ static void PrintSummary(string inputName, string outPath, int inBytes, int outB
 {
     // A zero-byte input prints 0% rather than dividing by zero; the figure is output size as a
     // share of input, so 10,000 → 4,000 bytes prints 40.0%.
-    var saving = inBytes > 0 ? 100.0 * outBytes / inBytes : 0;
+    var ratio = inBytes > 0 ? 100.0 * outBytes / inBytes : 0;
     Console.WriteLine($"{inputName} → {Path.GetFileName(outPath)}  " +
-        $"({inBytes} → {outBytes} bytes, {saving:F1}%)");
+        $"({inBytes} → {outBytes} bytes, {ratio:F1}%)");
 }
 
 /// <summary>
@@ -854,7 +854,7 @@ static (string Path, ushort? AddrOverride) ParseInputSpec(string spec)
 }
 
 /// <summary>Load a PRG, optionally overriding its load address.</summary>
-static PrgFile p2prg(string path, ushort? addrOverride)
+static PrgFile LoadPrg(string path, ushort? addrOverride)
 {
     var prg = PrgFile.Load(path);
     return addrOverride.HasValue ? new PrgFile(addrOverride.Value, prg.Payload) : prg;
@@ -1092,9 +1092,9 @@ static ushort ParseAddress(string? s, ushort fallback)
 static SfxEffect ParseEffect(string? s)
 {
     if (s is null || string.IsNullOrWhiteSpace(s)) return SfxEffect.None;
-    var lower = s.Trim();
+    var spec = s.Trim();
 
-    var effect = lower.ToLowerInvariant() switch
+    var effect = spec.ToLowerInvariant() switch
     {
         "none"        => SfxEffect.None,
         "border-cycle" => SfxEffect.BorderCycle,
@@ -1106,9 +1106,9 @@ static SfxEffect ParseEffect(string? s)
     if (effect is not null) return effect;
 
     // custom=file[,preserve-a]
-    if (lower.StartsWith("custom=", StringComparison.OrdinalIgnoreCase))
+    if (spec.StartsWith("custom=", StringComparison.OrdinalIgnoreCase))
     {
-        var parts  = lower["custom=".Length..].Split(',', 2);
+        var parts  = spec["custom=".Length..].Split(',', 2);
         var path   = parts[0].Trim();
         bool preserveA = parts.Length > 1 && parts[1].Trim().Equals("preserve-a", StringComparison.OrdinalIgnoreCase);
         // Detect .asm extension → assemble; otherwise read raw bytes (strip PRG header if present)
@@ -1128,7 +1128,7 @@ static SfxEffect ParseEffect(string? s)
         return SfxEffect.Custom(effectBinary, null, preserveA);
     }
 
-    throw new ArgumentException($"Unknown effect '{lower}'. Valid: none, border-cycle, bg-cycle, border-data, d418-data, custom=<file.bin|file.asm>[,preserve-a]");
+    throw new ArgumentException($"Unknown effect '{spec}'. Valid: none, border-cycle, bg-cycle, border-data, d418-data, custom=<file.bin|file.asm>[,preserve-a]");
 }
 
 /// <summary>Assemble a .asm file with 6asm and return the raw binary.</summary>
