@@ -178,10 +178,7 @@ sfx.SetHandler(ctx =>
         // Parse --bank
         byte exitBank = bankStr is not null ? (byte)ParseAddress(bankStr, 0x37) : (byte)0x37;
 
-        var algoPair = ResolveAlgorithm(algoName);
-        var algo     = algoPair.Algo;
-        var decomp   = algoPair.Forward;
-        var decompBwd = algoPair.Backward;
+        var (algo, decomp, decompBwd) = ResolveAlgorithm(algoName);
 
         // Load all input PRGs
         var prgs = parsed.Select(p => LoadPrg(p.Path, p.AddrOverride)).ToArray();
@@ -350,7 +347,7 @@ chain.SetHandler(ctx =>
     result.Save(outPath);
 
     // The total counts payloads only, without the two load-address bytes of each input.
-    int totalOrig = prgs.Sum(p => (int)p.Payload.Length);
+    int totalOrig = prgs.Sum(p => p.Payload.Length);
     int totalPacked = result.ToBytes().Length;
     Console.WriteLine($"chain: {prgs.Length} stages → {Path.GetFileName(outPath)}  " +
         $"({totalOrig} → {totalPacked} bytes)");
@@ -460,7 +457,7 @@ info.SetHandler((FileInfo inp) =>
     if (prg.LoadAddress == 0x0801 && prg.Payload.Length >= 12)
     {
         // BASIC stub takes 12 bytes: 2-link + 2-linenum + 1-0x9E + 5-"2061" + 2-link
-        var stub = SixPack.Core.Output.BasicStub.Bytes;
+        var stub = BasicStub.Bytes;
         bool stubMatch = true;
         for (int i = 0; i < stub.Length && stubMatch; i++) stubMatch = prg.Payload[i] == stub[i];
         if (stubMatch)
@@ -519,8 +516,7 @@ asm.SetHandler(ctx =>
 {
     var output   = ctx.ParseResult.GetValueForOption(asmOut);
     var zp       = (byte)ParseAddress(ctx.ParseResult.GetValueForOption(asmZp), 0xF8);
-    var algoPair = ResolveAlgorithm(ctx.ParseResult.GetValueForOption(algorithmOpt) ?? "zx0");
-    var algo     = algoPair.Algo;
+    var algo     = ResolveAlgorithm(ctx.ParseResult.GetValueForOption(algorithmOpt) ?? "zx0").Algo;
 
     // Console.Out is shared and must not be disposed; only a writer opened on a file is closed in
     // the finally.
@@ -606,7 +602,7 @@ bench.SetHandler((inp, effort, measureSpeed) =>
         Console.WriteLine($"  {new string('-',12)} {new string('-',10)} {new string('-',8)} {new string('-',8)} {new string('-',5)}");
     }
 
-    foreach (var (algo, decomp) in new (SixPack.Core.Compression.IPackAlgorithm, SixPack.Asm.DecompressorCore)[]
+    foreach (var (algo, decomp) in new (IPackAlgorithm, DecompressorCore)[]
     {
         (Zx0Algorithm.Instance,    Zx0Cores.Forward),
         (Lzsa2Algorithm.Instance,  Lzsa2Cores.Forward),
@@ -772,8 +768,7 @@ unpack.SetHandler(ctx =>
         input.DirectoryName ?? ".",
         Path.GetFileNameWithoutExtension(input.Name) + ".unpacked.prg");
 
-    var outPrg    = new PrgFile(loadAddr, decompressed);
-    outPrg.Save(outPath);
+    new PrgFile(loadAddr, decompressed).Save(outPath);
 
     Console.WriteLine($"unpack: {input.Name} ({detectedAlgo}) → {Path.GetFileName(outPath)}  " +
         $"({packed.Payload.Length} → {decompressed.Length} bytes, load ${loadAddr:X4})");
@@ -878,8 +873,7 @@ static (string Algo, int AlgoOffset) DetectAlgoFromPrgData(byte[] payload, int s
             : (payload[stubLen + 20] | payload[stubLen + 24] << 8) - (payload[stubLen + 11] | payload[stubLen + 12] << 8) - 1 - Zx0Cores.Forward.Size;
         if (payload[off] == 0xA0 && payload[off + 1] == 0xFF && payload[off + 2] == 0x84 && payload[off + 3] == 0xFE)
         {
-            int decompSize = Zx0Cores.Forward.Size + pad;
-            int searchStart = off + decompSize;
+            int searchStart = off + Zx0Cores.Forward.Size + pad;
             // The start of a ZX0 stream is searched byte by byte up to 8 KB past the core,
             // accepting the first spot that decodes to 101–65535 bytes.
             for (int i = searchStart; i < Math.Min(searchStart + 8192, payload.Length); i++)
@@ -897,21 +891,15 @@ static (string Algo, int AlgoOffset) DetectAlgoFromPrgData(byte[] payload, int s
         }
         else if (payload[off] == 0xA0 && payload[off + 1] == 0x00 && payload[off + 2] == 0x84 && payload[off + 3] == 0xFC)
         {
-            int decompSize = Lzsa2Cores.Forward.Size + pad;
-            int dataStart = off + decompSize;
-            return ("lzsa2", dataStart);
+            return ("lzsa2", off + Lzsa2Cores.Forward.Size + pad);
         }
         else if (payload[off] == 0xA2 && payload[off + 1] == 0x00 && payload[off + 2] == 0xA9 && payload[off + 3] == 0x80)
         {
-            int decompSize = Bb2Cores.Forward.Size + pad;
-            int dataStart = off + decompSize;
-            return ("bb2", dataStart);
+            return ("bb2", off + Bb2Cores.Forward.Size + pad);
         }
         else if (payload[off] == 0xA0 && payload[off + 1] == 0x00 && payload[off + 2] == 0xB1 && payload[off + 3] == 0xF8)
         {
-            int decompSize = RleCores.Forward.Size + pad;
-            int dataStart = off + decompSize;
-            return ("rle", dataStart);
+            return ("rle", off + RleCores.Forward.Size + pad);
         }
         // The backward core reads a reversed stream that fills the file behind the core and the
         // effect routine (length: operand 36 of the 66-byte init).
