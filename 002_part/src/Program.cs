@@ -223,8 +223,8 @@ sfx.SetHandler(ctx =>
         // With no --dest the output loads at $0801 behind the 12-byte BASIC stub, so decompressor
         // code starts 12 bytes in; e.g. forwardDest = $0801 + 12 = $080D. A custom --dest has no
         // stub and the code starts at the address itself.
-        ushort destAddrV = destAddr ?? 0x0801;
-        int dstOff       = (destAddr is null ? 12 : 0);
+        ushort destAddrV = destAddr ?? BasicStub.LoadAddress;
+        int dstOff       = destAddr is null ? BasicStub.StubLength : 0;
         ushort forwardDest = (ushort)(destAddrV + dstOff);
 
         byte[]? effectRoutine = null;
@@ -454,7 +454,7 @@ info.SetHandler((FileInfo inp) =>
     Console.WriteLine($"payload    {prg.Payload.Length} bytes");
 
     // Try to detect if payload is SFX (BASIC stub + forward/backward decompressor)
-    if (prg.LoadAddress == 0x0801 && prg.Payload.Length >= 12)
+    if (prg.LoadAddress == BasicStub.LoadAddress && prg.Payload.Length >= BasicStub.StubLength)
     {
         // BASIC stub takes 12 bytes: 2-link + 2-linenum + 1-0x9E + 5-"2061" + 2-link
         var stub = BasicStub.Bytes;
@@ -463,7 +463,7 @@ info.SetHandler((FileInfo inp) =>
         if (stubMatch)
         {
             Console.WriteLine("type       SFX (BASIC stub: SYS 2061)");
-            PrintSfxStream(prg.Payload, 12);
+            PrintSfxStream(prg.Payload, BasicStub.StubLength);
             return;
         }
         else
@@ -686,7 +686,7 @@ unpack.SetHandler(ctx =>
     string detectedAlgo  = "unknown";
     bool isSfx           = false;
 
-    if (packed.LoadAddress == 0x0801 && packed.Payload.Length >= 12)
+    if (packed.LoadAddress == BasicStub.LoadAddress && packed.Payload.Length >= BasicStub.StubLength)
     {
         var stub = BasicStub.Bytes;
         bool match = true;
@@ -694,7 +694,7 @@ unpack.SetHandler(ctx =>
         if (match)
         {
             isSfx = true;
-            var (algo, off) = DetectAlgoFromPrgData(packed.Payload, 12);
+            var (algo, off) = DetectAlgoFromPrgData(packed.Payload, BasicStub.StubLength);
             detectedAlgo = algo;
             if (off >= 0 && off < packed.Payload.Length)
             {
@@ -1033,7 +1033,7 @@ static void LaunchEmulator(string emu, string prgPath)
 static ushort? SniffBasicSysAddress(PrgFile prg)
 {
     // Only files loading at $0801 can hold a BASIC line, so all others return null.
-    if (prg.LoadAddress != 0x0801) return null;
+    if (prg.LoadAddress != BasicStub.LoadAddress) return null;
     var bytes = prg.Payload;
     if (bytes.Length < 10) return null;
     // Find the $9E token byte
