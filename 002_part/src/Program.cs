@@ -704,10 +704,10 @@ unpack.SetHandler(ctx =>
                 // Sniff load address from SFX decompressor init code
                 foreach (int prefix in new[] { 53, 75, 88 })
                 {
-                    int va = prefix == 53 ? 55 : 77, vb = prefix == 53 ? 59 : 81;
-                    if (vb < packed.Payload.Length)
+                    int lowOff = prefix == 53 ? 55 : 77, highOff = prefix == 53 ? 59 : 81;
+                    if (highOff < packed.Payload.Length)
                     {
-                        ushort sniffed = (ushort)(packed.Payload[va] | (packed.Payload[vb] << 8));
+                        ushort sniffed = (ushort)(packed.Payload[lowOff] | (packed.Payload[highOff] << 8));
                         // Values below $0200 or from $FFF0 up are rejected as unlikely load
                         // addresses, and the next prefix is tried.
                         if (sniffed >= 0x0200 && sniffed < 0xFFF0) { loadAddr = sniffed; break; }
@@ -735,10 +735,10 @@ unpack.SetHandler(ctx =>
             foreach (int prefix in new[] { 53, 75 })
             {
                 // Without the stub the same operands sit 12 bytes earlier, at 43/47 or 65/69.
-                int va = prefix == 53 ? 43 : 65, vb = prefix == 53 ? 47 : 69;
-                if (vb < packed.Payload.Length)
+                int lowOff = prefix == 53 ? 43 : 65, highOff = prefix == 53 ? 47 : 69;
+                if (highOff < packed.Payload.Length)
                 {
-                    ushort sniffed = (ushort)(packed.Payload[va] | (packed.Payload[vb] << 8));
+                    ushort sniffed = (ushort)(packed.Payload[lowOff] | (packed.Payload[highOff] << 8));
                     if (sniffed >= 0x0200 && sniffed < 0xFFF0) { loadAddr = sniffed; break; }
                 }
             }
