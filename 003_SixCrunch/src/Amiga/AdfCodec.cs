@@ -160,8 +160,7 @@ namespace SixCrunch.Amiga
             int link = headerBlock;
             while (link > 0 && link < img.Length / BSIZE && written < size)
             {
-                int b = link;
-                int off = b * BSIZE;
+                int off = link * BSIZE;
                 int count = Math.Min(BE(img, off + 8), MaxDataBlk);
                 for (int i = 0; i < count && written < size; i++)
                 {

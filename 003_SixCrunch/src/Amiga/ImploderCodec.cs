@@ -317,14 +317,13 @@ public sealed class ImploderCodec : CodecBase, IDetectable
             int count = 1;
             int pos = readPos;
             byte search = src[pos];
-            int cmprPos2 = readPos;
             pos++;
             while (pos < end)
             {
                 if (src[pos] != search) { pos++; continue; }
                 if (pos >= end) break;
 
-                int src1Pos = cmprPos2 + 1, pos2 = pos + 1;
+                int src1Pos = readPos + 1, pos2 = pos + 1;
                 int i = 1;
                 while (i < 255 && pos2 < end && src[src1Pos] == src[pos2])
                 {
