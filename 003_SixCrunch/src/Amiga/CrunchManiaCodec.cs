@@ -279,8 +279,8 @@ public sealed class CrunchManiaCodec : CodecBase, IDetectable
         {
             var lengthTable = ReadHuffmanTable(r, 9);    // codes with bit 8 set are literals; the rest are match lengths
             var distanceTable = ReadHuffmanTable(r, 4);  // match distance magnitudes
-            var sharedMatchCount = r.ReadBits(16) + 1;
-            for (uint i = 0; i < sharedMatchCount; i++)
+            var symbolCount = r.ReadBits(16) + 1;
+            for (uint i = 0; i < symbolCount; i++)
             {
                 var code = (uint)lengthTable.Decode(r.ReadBit);
                 if ((code & 0x100) != 0)
@@ -628,9 +628,9 @@ public sealed class CrunchManiaCodec : CodecBase, IDetectable
         {
             return false;
         }
-        var u = ReadBE32(buf, 6);
-        var p = ReadBE32(buf, 10);
-        if (u == 0 || p < 6)
+        var unpackedSize = ReadBE32(buf, 6);
+        var packedSize = ReadBE32(buf, 10);
+        if (unpackedSize == 0 || packedSize < 6)
         {
             return false;
         }

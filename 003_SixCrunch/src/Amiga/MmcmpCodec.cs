@@ -102,13 +102,13 @@ namespace SixCrunch.Amiga
                     if (o >= len[sub]) { sub++; o = 0; continue; }
                     uint[] cmd = wide ? Cmd16 : Cmd8;
                     int[] fetch = wide ? Fetch16 : Fetch8;
-                    uint y = bits.Read(width + 1);
+                    uint code = bits.Read(width + 1);
                     uint value;
-                    if (y < cmd[width]) value = y;
+                    if (code < cmd[width]) value = code;
                     else
                     {
                         int f = fetch[width];
-                        int next = (int)(((y - cmd[width]) << f) | bits.Read(f));
+                        int next = (int)(((code - cmd[width]) << f) | bits.Read(f));
                         if (next != width) { width = next & (wide ? 0x0F : 0x07); continue; }
                         // The current width named again: an escape to the top values, or the end.
                         int topBits = wide ? 4 : 3;
