@@ -136,7 +136,7 @@ sfx.SetHandler(ctx =>
     var rebuild  = new ManualResetEventSlim(false);
     foreach (var p in parsed)
     {
-        var full = new System.IO.FileInfo(p.Path);
+        var full = new FileInfo(p.Path);
         // Each watcher filters on one file name, so only the listed inputs trigger a rebuild, not
         // their neighbours.
         var w = new FileSystemWatcher(full.DirectoryName ?? ".", full.Name)
@@ -271,7 +271,7 @@ sfx.SetHandler(ctx =>
                 fwdPatched = Decompressor.GetPatched(prg.LoadAddress, sysAddr, forwardDest, decomp);
             result = SfxBuilder.Build(prg, fwdPatched, opts, effectRoutine, effectDataSize);
         }
-        var inputFile = new System.IO.FileInfo(parsed[0].Path);
+        var inputFile = new FileInfo(parsed[0].Path);
         var outPath  = ResolveOutputPath(output, inputFile, ".sfx.prg");
         result.Save(outPath);
         PrintSummary(string.Join("+", parsed.Select(p => Path.GetFileName(p.Path))), outPath, prg.Payload.Length, result.ToBytes().Length);
@@ -342,7 +342,7 @@ chain.SetHandler(ctx =>
     var result = SfxChainBuilder.Build(stages, chainOpts, decomp);
 
     // Save output
-    var inputFile = new System.IO.FileInfo(inputSpecs[0].Path);
+    var inputFile = new FileInfo(inputSpecs[0].Path);
     var outPath  = ResolveOutputPath(output, inputFile, ".chain.prg");
     result.Save(outPath);
 
@@ -975,7 +975,7 @@ static void TryTool(string tool, string inputPath, int originalSize)
             toolProc?.WaitForExit(30000);
             if (toolProc is not null && toolProc.ExitCode == 0 && File.Exists(tmpOut))
             {
-                long compSize = new System.IO.FileInfo(tmpOut).Length;
+                long compSize = new FileInfo(tmpOut).Length;
                 double ratio  = 100.0 * compSize / originalSize;
                 Console.WriteLine($"  {tool,-12} {compSize,10} {ratio,7:F1}%      -     -");
             }
