@@ -37,7 +37,7 @@ public static class SfxBuilderBackward
 
         // Apply exit bank if non-default.
         if (options.ExitBank != 0x37)
-            Asm.DecompressorBackward.PatchExitBank(decompressorBin, decompSize, options.ExitBank, (DecompressorCore?)null);
+            Asm.DecompressorBackward.PatchExitBank(decompressorBin, decompSize, options.ExitBank, null);
         if (options.BlankScreen)
             decompressorBin = Asm.DecompressorBackward.InsertBlankScreen(decompressorBin, decompSize);
 
