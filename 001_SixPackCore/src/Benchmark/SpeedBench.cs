@@ -20,14 +20,14 @@ public static class SpeedBench
         var opts = new BuildOptions { Algorithm = algorithm, Effort = 9 };
         // The output goes to the load address, which is also the sys the core jumps to once
         // unpacking finishes; the decompressor itself sits at $080D.
-        byte[] decomp = Decompressor.GetPatched(prg.LoadAddress, prg.LoadAddress, 0x080D, core);
+        byte[] decomp = Decompressor.GetPatched(prg.LoadAddress, prg.LoadAddress, BasicStub.DecompStart, core);
         var sfx = SfxBuilder.Build(prg, decomp, opts);
 
         var emu = new C64Emulator();
         // $0801 is where the BASIC line sits, so the SFX code begins at $080D after it.
-        emu.LoadRam(0x0801, sfx.Payload);   // simulate the BASIC loader's sys
+        emu.LoadRam(BasicStub.LoadAddress, sfx.Payload);   // simulate the BASIC loader's sys
         // The warm-up run is capped at 5,000,000 cycles, and its cycles are subtracted below.
-        emu.Run(0x080D, 256, 5_000_000);
+        emu.Run(BasicStub.DecompStart, 256, 5_000_000);
         long before = emu.CyclesExecuted;
         // Timing stops when execution reaches the load address, meaning decompression has finished
         // and control has jumped to the payload; the cap is 500,000,000 cycles.

@@ -31,9 +31,9 @@ public static class SfxBuilder
         // With no destination address the file loads at $0801 behind the 12-byte BASIC SYS stub;
         // with one, no stub is written.
         var hasBasicStub = options.DestAddress == null;
-        var destAddress  = options.DestAddress ?? (ushort)0x0801;
+        var destAddress  = options.DestAddress ?? BasicStub.LoadAddress;
 
-        int basicStubSize            = hasBasicStub ? 12 : 0;
+        int basicStubSize            = hasBasicStub ? BasicStub.StubLength : 0;
 
         var comp        = options.Algorithm;
         // The effect variant of the decompressor has an 88-byte init part instead of the standard

@@ -28,8 +28,8 @@ public static class SfxBuilderBackward
             inputPrg.Payload, options.Effort, sw);
 
         var hasBasicStub  = options.DestAddress == null;
-        var destAddress   = options.DestAddress ?? (ushort)0x0801;
-        int basicStubSize = hasBasicStub ? 12 : 0;
+        var destAddress   = options.DestAddress ?? BasicStub.LoadAddress;
+        int basicStubSize = hasBasicStub ? BasicStub.StubLength : 0;
         int effRoutineLen = effectRoutine?.Length ?? 0;
         // The backward init part is 66 bytes with an effect and 53 without; patch offsets below
         // depend on it.

@@ -51,7 +51,7 @@ public static class SfxChainBuilder
         // Compute addressing for each stage. The first stage starts right after the BASIC stub.
         var stageStartOffset = new int[stages.Count];
         // Offsets are relative to $0801 and begin after the 12-byte BASIC stub.
-        int cur = 12;
+        int cur = BasicStub.StubLength;
         for (int i = 0; i < stages.Count; i++)
         {
             stageStartOffset[i] = cur;
@@ -65,15 +65,15 @@ public static class SfxChainBuilder
         for (int k = 0; k < 2 * stages.Count; k++)
         {
             int i = k % stages.Count;
-            if (i == 0) file.RemoveRange(12, file.Count - 12);
+            if (i == 0) file.RemoveRange(BasicStub.StubLength, file.Count - BasicStub.StubLength);
             var stage      = stages[i];
             var isLast     = i == stages.Count - 1;
-            var stageAddr  = (ushort)(0x0801 + stageStartOffset[i]);
+            var stageAddr  = (ushort)(BasicStub.LoadAddress + stageStartOffset[i]);
             // Non-final stages continue at the next stage's start address; the final one jumps to
             // its own sys address.
             var nextInit   = isLast
                 ? stage.SysAddress
-                : (ushort)(0x0801 + stageStartOffset[i + 1]);
+                : (ushort)(BasicStub.LoadAddress + stageStartOffset[i + 1]);
 
             var stageInit = Decompressor.GetPatched(
                 stage.InputPrg.LoadAddress, nextInit, stageAddr, core);
@@ -134,16 +134,16 @@ public static class SfxChainBuilder
             for (int i = 0; i < stages.Count; i++)
             {
                 var s = stages[i];
-                var addr = (ushort)(0x0801 + stageStartOffset[i]);
+                var addr = (ushort)(BasicStub.LoadAddress + stageStartOffset[i]);
                 sw.WriteLine($"    stage {i}: ${addr:X4}  " +
                              $"decompresses ${s.InputPrg.LoadAddress:X4}–${s.InputPrg.LoadAddress + s.InputPrg.Payload.Length - 1:X4}  " +
                              $"({s.InputPrg.Payload.Length} → {compressed[i].Length} bytes)  " +
-                             $"sys=${(i < stages.Count - 1 ? 0x0801 + stageStartOffset[i + 1] : s.SysAddress):X4}");
+                             $"sys=${(i < stages.Count - 1 ? BasicStub.LoadAddress + stageStartOffset[i + 1] : s.SysAddress):X4}");
             }
             sw.WriteLine($"    file total  {file.Count + 2} bytes  (incl. 2-byte load-address header)");
         }
 
         // Chains always use the BASIC stub at $0801; DestAddress is not applied here.
-        return new PrgFile(0x0801, file.ToArray());
+        return new PrgFile(BasicStub.LoadAddress, file.ToArray());
     }
 }
