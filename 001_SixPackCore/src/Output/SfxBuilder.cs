@@ -139,12 +139,12 @@ public static class SfxBuilder
         var sysAddr             = ExtractSysAddr(decompressorBin);
         // The in-place init part is 53 bytes, so the decompressor is 53 plus the core size, not
         // the copy-mode init size.
-        var sfxInitSize         = 53 + (Asm.Decompressor.DecompSize - Asm.Decompressor.SfxInitSize);
+        var inPlaceDecompSize   = 53 + (Asm.Decompressor.DecompSize - Asm.Decompressor.SfxInitSize);
 
         // Largest lead the writer can gain over the reader; the gap between output start and
         // compressed data must be at least this.
         var maxSurplus          = comp.ComputeMaxSurplus(compressedPayload);
-        var dataOffset          = basicStubSize + sfxInitSize + effRoutineLen;
+        var dataOffset          = basicStubSize + inPlaceDecompSize + effRoutineLen;
         // Bytes between the output start and the payload start if no padding is added; negative
         // when output begins after the file.
         var dataSpace           = destAddress + dataOffset - inputPrg.LoadAddress;

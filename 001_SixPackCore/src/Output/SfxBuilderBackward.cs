@@ -33,13 +33,13 @@ public static class SfxBuilderBackward
         int effRoutineLen = effectRoutine?.Length ?? 0;
         // The backward init part is 66 bytes with an effect and 53 without; patch offsets below
         // depend on it.
-        int decompSize    = effRoutineLen > 0 ? 66 : 53;
+        int initSize      = effRoutineLen > 0 ? 66 : 53;
 
         // Apply exit bank if non-default.
         if (options.ExitBank != 0x37)
-            Asm.DecompressorBackward.PatchExitBank(decompressorBin, decompSize, options.ExitBank, null);
+            Asm.DecompressorBackward.PatchExitBank(decompressorBin, initSize, options.ExitBank, null);
         if (options.BlankScreen)
-            decompressorBin = Asm.DecompressorBackward.InsertBlankScreen(decompressorBin, decompSize);
+            decompressorBin = Asm.DecompressorBackward.InsertBlankScreen(decompressorBin, initSize);
 
         // Same file layout as forward mode: stub, decompressor, effect routine, then payload.
         var highLoadAddr = (ushort)((destAddress + basicStubSize + decompressorBin.Length + effRoutineLen) & 0xFFFF);
