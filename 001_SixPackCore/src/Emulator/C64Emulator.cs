@@ -242,26 +242,26 @@ public sealed class C64Emulator
         switch (op)
         {
             // ── LDA ──────────────────────────────────────────────────────────
-            case 0xA9: { byte v=Fetch();              _a=v; SetNZ(_a); } break;
-            case 0xA5: { byte v=Read(Fetch());        _a=v; SetNZ(_a); } break;
-            case 0xAD: { byte v=Read(FetchWord());    _a=v; SetNZ(_a); } break;
-            case 0xB1: { byte v=Read(AddrZPIndY());   _a=v; SetNZ(_a); } break;
-            case 0xBD: { var b=FetchWord(); byte v=Read((ushort)(b+_x)); _a=v; SetNZ(_a); } break;
-            case 0xB9: { var b=FetchWord(); byte v=Read((ushort)(b+_y)); _a=v; SetNZ(_a); } break;
+            case 0xA9: { _a=Fetch();              SetNZ(_a); } break;
+            case 0xA5: { _a=Read(Fetch());        SetNZ(_a); } break;
+            case 0xAD: { _a=Read(FetchWord());    SetNZ(_a); } break;
+            case 0xB1: { _a=Read(AddrZPIndY());   SetNZ(_a); } break;
+            case 0xBD: { var b=FetchWord(); _a=Read((ushort)(b+_x)); SetNZ(_a); } break;
+            case 0xB9: { var b=FetchWord(); _a=Read((ushort)(b+_y)); SetNZ(_a); } break;
 
             // ── LDX ──────────────────────────────────────────────────────────
-            case 0xA2: { byte v=Fetch();           _x=v; SetNZ(_x); } break;
-            case 0xA6: { byte v=Read(Fetch());     _x=v; SetNZ(_x); } break;
-            case 0xAE: { byte v=Read(FetchWord()); _x=v; SetNZ(_x); } break;
+            case 0xA2: { _x=Fetch();           SetNZ(_x); } break;
+            case 0xA6: { _x=Read(Fetch());     SetNZ(_x); } break;
+            case 0xAE: { _x=Read(FetchWord()); SetNZ(_x); } break;
 
             // ── LDY ──────────────────────────────────────────────────────────
-            case 0xA0: { byte v=Fetch();              _y=v; SetNZ(_y); } break;
-            case 0xA4: { byte v=Read(Fetch());        _y=v; SetNZ(_y); } break;
-            case 0xAC: { byte v=Read(FetchWord());    _y=v; SetNZ(_y); } break;
-            case 0xBC: { var b=FetchWord(); byte v=Read((ushort)(b+_x)); _y=v; SetNZ(_y); } break;
+            case 0xA0: { _y=Fetch();              SetNZ(_y); } break;
+            case 0xA4: { _y=Read(Fetch());        SetNZ(_y); } break;
+            case 0xAC: { _y=Read(FetchWord());    SetNZ(_y); } break;
+            case 0xBC: { var b=FetchWord(); _y=Read((ushort)(b+_x)); SetNZ(_y); } break;
             // The zero-page index wraps within page 0: $F0 + X=$20 reads $10.
-            case 0xB4: { byte zp=(byte)(Fetch()+_x); byte v=Read(zp); _y=v; SetNZ(_y); } break;
-            case 0xB5: { byte zp=(byte)(Fetch()+_x); byte v=Read(zp); _a=v; SetNZ(_a); } break;  // LDA ZP,X
+            case 0xB4: { byte zp=(byte)(Fetch()+_x); _y=Read(zp); SetNZ(_y); } break;
+            case 0xB5: { byte zp=(byte)(Fetch()+_x); _a=Read(zp); SetNZ(_a); } break;  // LDA ZP,X
 
             // ── STA ──────────────────────────────────────────────────────────
             case 0x85: Write(Fetch(), _a); break;                                           // ZP
