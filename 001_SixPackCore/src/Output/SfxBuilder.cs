@@ -58,7 +58,7 @@ public static class SfxBuilder
         // The compressed payload follows the stub, decompressor and effect routine in the file, so
         // this is its load address.
         var highLoadAddr  = (ushort)((destAddress + basicStubSize + decompressorBin.Length + effRoutineLen) & 0xFFFF);
-        var hiloByte = (byte)(highLoadAddr >> 8);
+        var payloadHi = (byte)(highLoadAddr >> 8);
 
         var hi                 = highLoadAddr >> 8; 
         // Number of 256-byte pages the payload touches, e.g. payload at $0A40 of 0x300 bytes ends
@@ -78,7 +78,7 @@ public static class SfxBuilder
         // otherwise the in-place layout further down is built.
         if (decompressDestTop < endAddress)
         {
-            Asm.Decompressor.PatchSfxParams(decompressorBin, top_page, hiloByte, startPage, endAddress);
+            Asm.Decompressor.PatchSfxParams(decompressorBin, top_page, payloadHi, startPage, endAddress);
 
             // For effects, patch the jsr to the effect's per-byte body.
             if (effect)
