@@ -93,15 +93,15 @@ public static class Decompressor
         PatchExitBank(bin, initSize, bank);
 
     /// <summary>
-    /// Copy-mode parameters: <paramref name="topPage"/> pages from page <paramref name="payloadHi"/>
+    /// Copy-mode parameters: <paramref name="topPages"/> pages from page <paramref name="payloadHi"/>
     /// go to page <paramref name="startPage"/> onward (copied last page first, as the ranges may
     /// overlap), and the core reads from <paramref name="endAddress"/>.
     /// </summary>
-    public static void PatchSfxParams(byte[] bin, byte topPage, byte payloadHi, byte startPage, ushort endAddress)
+    public static void PatchSfxParams(byte[] bin, byte topPages, byte payloadHi, byte startPage, ushort endAddress)
     {
-        bin[11] = topPage;
-        bin[14] = (byte)(payloadHi + topPage - 1);
-        bin[17] = (byte)(startPage + topPage - 1);
+        bin[11] = topPages;
+        bin[14] = (byte)(payloadHi + topPages - 1);
+        bin[17] = (byte)(startPage + topPages - 1);
         bin[31] = (byte)endAddress;
         bin[35] = (byte)(endAddress >> 8);
     }

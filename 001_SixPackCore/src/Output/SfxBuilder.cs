@@ -63,10 +63,10 @@ public static class SfxBuilder
         var hi                 = highLoadAddr >> 8; 
         // Number of 256-byte pages the payload touches, e.g. payload at $0A40 of 0x300 bytes ends
         // at $0D3F, pages $0A..$0D give 4.
-        var top_page           = (byte)(((highLoadAddr + compressedSize - 1) >> 8) - hi + 1);
-        // The copy target is the last top_page pages of memory, e.g. 4 pages start at page $FC;
+        var topPages           = (byte)(((highLoadAddr + compressedSize - 1) >> 8) - hi + 1);
+        // The copy target is the last topPages pages of memory, e.g. 4 pages start at page $FC;
         // unchecked lets 256 pages wrap to 0.
-        var startPage          = unchecked((byte)(255 - top_page + 1));
+        var startPage          = unchecked((byte)(255 - topPages + 1));
         // Keeps the payload's low byte so the copied data sits at the same offset within its pages
         // as at load time.
         var endAddress         = (ushort)((startPage << 8) | ( highLoadAddr & 0xFF));
@@ -78,7 +78,7 @@ public static class SfxBuilder
         // otherwise the in-place layout further down is built.
         if (decompressDestTop < endAddress)
         {
-            Asm.Decompressor.PatchSfxParams(decompressorBin, top_page, payloadHi, startPage, endAddress);
+            Asm.Decompressor.PatchSfxParams(decompressorBin, topPages, payloadHi, startPage, endAddress);
 
             // For effects, patch the jsr to the effect's per-byte body.
             if (effect)
@@ -125,7 +125,7 @@ public static class SfxBuilder
                 sw.WriteLine($"    ${highLoadAddr:X4}  +{compressedSize,-5}  compressed payload");
                 // The header adds 2 bytes to the file on disk.
                 sw.WriteLine($"    file total  {total + 2} bytes  (incl. 2-byte load-address header)");
-                sw.WriteLine($"  top-of-RAM  ${endAddress:X4}–$FFFF  ({top_page} pages copied before decompression)");
+                sw.WriteLine($"  top-of-RAM  ${endAddress:X4}–$FFFF  ({topPages} pages copied before decompression)");
                 sw.WriteLine($"  decompresses → ${inputPrg.LoadAddress:X4}–${decompDest:X4}");
             }
 

@@ -84,8 +84,8 @@ public static class SfxChainBuilder
             var hi           = highLoadAddr >> 8;
             // Same page count as the single-file builder, e.g. data at $1080 of 0x200 bytes spans
             // pages $10..$12, giving 3.
-            var top_page     = (byte)(((highLoadAddr + compressed[i].Length - 1) >> 8) - hi + 1);
-            var startPage    = (byte)(255 - top_page + 1);
+            var topPages     = (byte)(((highLoadAddr + compressed[i].Length - 1) >> 8) - hi + 1);
+            var startPage    = (byte)(255 - topPages + 1);
             var endAddress   = (ushort)((startPage << 8) | (highLoadAddr & 0xFF));
 
             var decompressDestTop = stage.InputPrg.LoadAddress + stage.InputPrg.Payload.Length - 1;
@@ -93,7 +93,7 @@ public static class SfxChainBuilder
             // behind a gap.
             if (decompressDestTop < endAddress)
             {
-                Decompressor.PatchSfxParams(stageInit, top_page, (byte)(highLoadAddr >> 8), startPage, endAddress);
+                Decompressor.PatchSfxParams(stageInit, topPages, (byte)(highLoadAddr >> 8), startPage, endAddress);
                 if (options.ExitBank != 0x37)
                     Decompressor.PatchExitBank(stageInit, Decompressor.SfxInitSize, core, options.ExitBank);
                 if (options.BlankScreen)

@@ -25,8 +25,8 @@ start
 .if INIT <= 1
 ; ---- forward copy mode: copy the packed pages up to the top of RAM, last page first
         ldy #0
-        ldx #1                  ; page count (topPage)
-pg_copy lda $0800,y             ; source page: payloadHi + topPage - 1
+        ldx #1                  ; page count (topPages)
+pg_copy lda $0800,y             ; source page: payloadHi + topPages - 1
 pg_dst  sta $FF00,y             ; destination page: $FF
         iny
         bne pg_copy
