@@ -88,14 +88,14 @@ public static class CruelCrunchCompressor
         throw new NotSupportedException("CruelCrunch: input could not be packed into a round-tripping layout.");
     }
 
-    private static List<Token> Parse(byte[] mem, int start, int dstart)
+    private static List<Token> Parse(byte[] mem, int start, int dend)
     {
         var tokens = new List<Token>();
 
         // Keys pair a byte with the one below it; positions are added top-down, so the last entry
         // in each list is the nearest lower one.
         var idx = new Dictionary<int,List<int>>();   // 16-bit pair → positions (nearest last)
-        int added = dstart;
+        int added = dend;
         // AddDown indexes every position between the previous pointer and newHi once, keeping pace
         // with the backward parse.
         void AddDown(int newHi) { for (int d = added - 1; d >= newHi; d--)
@@ -103,7 +103,7 @@ public static class CruelCrunchCompressor
                                                           if (!idx.TryGetValue(pp, out var l)) { l = new List<int>(); idx[pp] = l; }
                                                           l.Add(d); } added = newHi; }
 
-        int ptr = dstart;
+        int ptr = dend;
         var lits = new List<byte>();
 
         // The parse runs from the end of the body down to its start, so matches refer to higher
@@ -211,7 +211,7 @@ public static class CruelCrunchCompressor
         (int len, int dist) LongestAt(int baseP)
         {
             int maxLen = Math.Min(MaxMatch, baseP - start);
-            int maxDist = Math.Min(dstart - baseP, MaxDistLong);
+            int maxDist = Math.Min(dend - baseP, MaxDistLong);
             int bestLen = 0, bestDist = 0;
             for (int dist = 1; dist <= maxDist; dist++)
             {
@@ -355,7 +355,7 @@ public static class CruelCrunchCompressor
         for (int v = 0x00; v <= 0xBF; v++) yield return v;
     }
 
-    private static byte[] AssembleCompact(byte[] stream, int start, int dstart, int realFloor, int tailByte, out bool ok)
+    private static byte[] AssembleCompact(byte[] stream, int start, int dend, int realFloor, int tailByte, out bool ok)
     {
         ok = false;
         int slen = stream.Length;
@@ -382,19 +382,19 @@ public static class CruelCrunchCompressor
         // Layout above the stream: code2 page, then the table/code1 page; all must end by $FFFF.
         if (top > 0x10000) return null;
 
-        var img = BuildImage(stream, dstart, slen, clean, hiA, hiCC, hiCD, hiCB, code2);
+        var img = BuildImage(stream, dend, slen, clean, hiA, hiCC, hiCD, hiCB, code2);
 
         ok = true;
         return ToPrg(img, top);
     }
 
-    private static byte[] AssembleFloat(byte[] stream, int start, int dstart, out bool ok)
+    private static byte[] AssembleFloat(byte[] stream, int start, int dend, out bool ok)
     {
         ok = false;
         int slen = stream.Length;
         // The stream must end above both the loader and the decompressed data, so packed bytes are
         // not overwritten before they are read.
-        int total = Math.Max(0x801 + CruelCrunchFormat.Loader.Length, dstart + 1) + slen - 1;
+        int total = Math.Max(0x801 + CruelCrunchFormat.Loader.Length, dend + 1) + slen - 1;
         int hiCC = total;
         int hiCB = total + 1;
         int hiCD = hiCB + 256;
@@ -403,18 +403,18 @@ public static class CruelCrunchCompressor
 
         var code2 = (byte[])CruelCrunchFormat.Code2Ref.Clone();
 
-        var img = BuildImage(stream, dstart, slen, 0, total, hiCC, hiCD, hiCB, code2);
+        var img = BuildImage(stream, dend, slen, 0, total, hiCC, hiCD, hiCB, code2);
         ok = true;
         return ToPrg(img, top);
     }
 
     // Shared memory image for either layout.
-    private static byte[] BuildImage(byte[] stream, int dstart, int slen, int clean, int hiA, int hiCC, int hiCD, int hiCB, byte[] code2)
+    private static byte[] BuildImage(byte[] stream, int dend, int slen, int clean, int hiA, int hiCC, int hiCD, int hiCB, byte[] code2)
     {
         var code1 = (byte[])CruelCrunchFormat.Code1Ref.Clone();
         code1[1] = (byte)(hiCB & 0xFF); code1[2] = (byte)(hiCB >> 8);
 
-        var cb = BuildCbBlock(code1, 0x00, 0xFF, dstart & 0xFF, dstart >> 8, hiCC & 0xFF, hiCC >> 8);
+        var cb = BuildCbBlock(code1, 0x00, 0xFF, dend & 0xFF, dend >> 8, hiCC & 0xFF, hiCC >> 8);
 
         var img = new byte[65536];
         Array.Copy(CruelCrunchFormat.Loader, 0, img, 0x801, CruelCrunchFormat.Loader.Length);
