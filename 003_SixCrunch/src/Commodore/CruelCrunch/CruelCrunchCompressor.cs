@@ -31,12 +31,11 @@ public static class CruelCrunchCompressor
     {
         if (prg == null || prg.Length < 4) throw new ArgumentException("not a valid .prg (need load address + body).", nameof(prg));
         int start    = prg[0] | (prg[1] << 8);
-        int dstart    = start;
         int dend     = start + (prg.Length - 2);
         var mem      = new byte[0x10000];
         Array.Copy(prg, 2, mem, start, prg.Length - 2);
 
-        var tokens   = Parse(mem, dstart, dend);
+        var tokens   = Parse(mem, start, dend);
         var ev       = Flatten(tokens);
         var stream   = EventsToBytes(ev);
 
@@ -49,7 +48,7 @@ public static class CruelCrunchCompressor
             foreach (int tail in TailByteOrder())
             {
                 if (++budget > 2048) break;
-                var candidate = AssembleCompact(stream, dstart, dend, realFloor, tail, out placementFits);
+                var candidate = AssembleCompact(stream, start, dend, realFloor, tail, out placementFits);
                 // Once a floor does not fit, the remaining tail bytes for it are skipped.
                 if (!placementFits) break;
                 if (blob == null)
@@ -64,8 +63,8 @@ public static class CruelCrunchCompressor
                 }
                 var d = CruelCrunchDecompressor.DecodeRealTerm(candidate, out int decLen);
                 // The preferred candidate must also decode through DecodeRealTerm with decLen
-                // equal to dstart - 1 and yield the same bytes.
-                if (d != null && decLen == dstart - 1 && ByteEquals(d, prg))
+                // equal to start - 1 and yield the same bytes.
+                if (d != null && decLen == start - 1 && ByteEquals(d, prg))
                 {
                     byte[] orig;
                     try { orig = CruelCrunchDecompressor.Decompress(candidate, false); }
@@ -77,7 +76,7 @@ public static class CruelCrunchCompressor
         if (blob != null) return blob;
 
         // The floating layout is tried only when no compact candidate round-tripped.
-        var bb = AssembleFloat(stream, dstart, dend, out bool floatFits);
+        var bb = AssembleFloat(stream, start, dend, out bool floatFits);
         if (floatFits)
         {
             byte[] orig;
