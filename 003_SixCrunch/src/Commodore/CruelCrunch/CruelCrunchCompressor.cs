@@ -76,13 +76,13 @@ public static class CruelCrunchCompressor
         if (blob != null) return blob;
 
         // The floating layout is tried only when no compact candidate round-tripped.
-        var bb = AssembleFloat(stream, start, dend, out bool floatFits);
+        var floatCandidate = AssembleFloat(stream, start, dend, out bool floatFits);
         if (floatFits)
         {
             byte[] orig;
-            try { orig = CruelCrunchDecompressor.Decompress(bb, false); }
+            try { orig = CruelCrunchDecompressor.Decompress(floatCandidate, false); }
             catch { orig = Array.Empty<byte>(); }
-            if (ByteEquals(orig, prg)) return bb;
+            if (ByteEquals(orig, prg)) return floatCandidate;
         }
         throw new NotSupportedException("CruelCrunch: input could not be packed into a round-tripping layout.");
     }
@@ -278,8 +278,8 @@ public static class CruelCrunchCompressor
         byte[] lowBase  = CruelCrunchFormat.LowBase;
         byte[] highBase = CruelCrunchFormat.HighBase;
         byte[] extra    = CruelCrunchFormat.Extra;
-        int fromat   = shortMatch ? 0 : 8, toAt = shortMatch ? 8 : 16;
-        for (int i = fromat; i < toAt; i++)
+        int fromAt   = shortMatch ? 0 : 8, toAt = shortMatch ? 8 : 16;
+        for (int i = fromAt; i < toAt; i++)
         {
             int bb = (highBase[i] << 8) | lowBase[i];
             int span = 1 << extra[i];
@@ -290,7 +290,7 @@ public static class CruelCrunchCompressor
             int hiAdd = (x >> 8) & 0xFF;
             int newHi = (hiAdd + highBase[i] + (lo >> 8)) & 0xFF;
             // a long-match encoding must not decode to the 16-bit value $0000
-            if (newHi != 0 || shortMatch || (lo & 0xFF) != 0) { var r2 = new List<int>(); Bits(r2, i - fromat, 3); Bits(r2, x, extra[i]); return r2; }
+            if (newHi != 0 || shortMatch || (lo & 0xFF) != 0) { var r2 = new List<int>(); Bits(r2, i - fromAt, 3); Bits(r2, x, extra[i]); return r2; }
         }
         if (!shortMatch)
         {
