@@ -372,8 +372,8 @@ public static class CruelCrunchCompressor
         // the last stream bytes go into the code2 block, followed by the tail byte
         int hiCC = hiA;
         for (int k = realFloor; k < 0x820; k++)
-            code2[k - 0x720] = stream[hiCC - k];
-        code2[(realFloor - 1 - 0x720)] = (byte)tailByte;
+            code2[k - CruelCrunchFormat.Code2Addr] = stream[hiCC - k];
+        code2[realFloor - 1 - CruelCrunchFormat.Code2Addr] = (byte)tailByte;
 
         int hiCB = hiCC + 1;
         int hiCD = hiCB + 256;
@@ -442,11 +442,11 @@ public static class CruelCrunchCompressor
         for (int i = 0; i < 17; i++) cb[0  + i] = low[i];
         // The three tables overlap, with later ones overwriting earlier entries, so the 17-entry
         // arrays share bytes; order matters.
-        for (int i = 0; i < 17; i++) cb[13 + i] = high[i];
-        for (int i = 0; i < 17; i++) cb[30 + i] = ext[i];
+        for (int i = 0; i < 17; i++) cb[CruelCrunchFormat.HighAt + i] = high[i];
+        for (int i = 0; i < 17; i++) cb[CruelCrunchFormat.ExtraAt + i] = ext[i];
         // Six parameter bytes at offsets 47..52 hold $00, $FF, the data end and hiCC.
         cb[47] = (byte)fa; cb[48] = (byte)fb; cb[49] = (byte)fc; cb[50] = (byte)fd; cb[51] = (byte)fe; cb[52] = (byte)ff;
-        Array.Copy(code1, 0, cb, 53, code1.Length);
+        Array.Copy(code1, 0, cb, CruelCrunchFormat.Code1At, code1.Length);
         return cb;
     }
 
