@@ -65,7 +65,7 @@ public static class ZX0StreamAnalyzer {
 		int maxSurplus = 0;
 		// Holds the last offset; repeat matches reuse it, so it starts at 1 as the decoder's
 		// initial offset.
-		int first = 1;
+		int lastOffset = 1;
 		bool awaitingFlag = true;
 
 		// ── counters ──
@@ -119,7 +119,7 @@ public static class ZX0StreamAnalyzer {
 				int offLow = 127 - (lo >> 1);
 				// The offset is rebuilt from hi as the upper bits above 7 and the inverted top
 				// seven bits of lo, plus one; e.g. hi 0 and lo 0xFE give offLow 0 and offset 1.
-				first = ((hi << 7) | offLow) + 1;
+				lastOffset = ((hi << 7) | offLow) + 1;
 				int bit0 = lo & 1;
 
 				int payload = r.ReadGammaPrefix(bit0);
@@ -127,9 +127,9 @@ public static class ZX0StreamAnalyzer {
 				// bytes when the payload is at least 1.
 				runLen = payload + 1;
 
-				nmCount++; nmBytes += runLen; nmOffsets += first;
-				if (first < nmMinOff) nmMinOff = first;
-				if (first > nmMaxOff) nmMaxOff = first;
+				nmCount++; nmBytes += runLen; nmOffsets += lastOffset;
+				if (lastOffset < nmMinOff) nmMinOff = lastOffset;
+				if (lastOffset > nmMaxOff) nmMaxOff = lastOffset;
 				if (runLen < nmMinLen) nmMinLen = runLen;
 				if (runLen > nmMaxLen) nmMaxLen = runLen;
 			} else {
