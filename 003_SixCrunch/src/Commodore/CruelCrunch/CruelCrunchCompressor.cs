@@ -358,7 +358,7 @@ public static class CruelCrunchCompressor
     {
         ok = false;
         int slen = stream.Length;
-        int loaderEndp = 0x801 + CruelCrunchFormat.Loader.Length;
+        int loaderEndp = CruelCrunchFormat.BasicStart + CruelCrunchFormat.Loader.Length;
         // clean is the count of final stream bytes placed in the code2 block; fewer than 32 or
         // none left outside means the floor is rejected.
         int clean = 0x820 - realFloor;
@@ -393,7 +393,7 @@ public static class CruelCrunchCompressor
         int slen = stream.Length;
         // The stream must end above both the loader and the decompressed data, so packed bytes are
         // not overwritten before they are read.
-        int total = Math.Max(0x801 + CruelCrunchFormat.Loader.Length, dend + 1) + slen - 1;
+        int total = Math.Max(CruelCrunchFormat.BasicStart + CruelCrunchFormat.Loader.Length, dend + 1) + slen - 1;
         int hiCC = total;
         int hiCB = total + 1;
         int hiCD = hiCB + 256;
@@ -416,7 +416,7 @@ public static class CruelCrunchCompressor
         var cb = BuildCbBlock(code1, 0x00, 0xFF, dend & 0xFF, dend >> 8, hiCC & 0xFF, hiCC >> 8);
 
         var img = new byte[65536];
-        Array.Copy(CruelCrunchFormat.Loader, 0, img, 0x801, CruelCrunchFormat.Loader.Length);
+        Array.Copy(CruelCrunchFormat.Loader, 0, img, CruelCrunchFormat.BasicStart, CruelCrunchFormat.Loader.Length);
 
         img[0x815] = (byte)(hiCD & 0xFF); img[0x816] = (byte)(hiCD >> 8);
         // The stream is written backwards from hiA, matching the decoder reading downwards.
@@ -428,9 +428,9 @@ public static class CruelCrunchCompressor
 
     private static byte[] ToPrg(byte[] img, int fileEnd)
     {
-        var o = new byte[2 + (fileEnd - 0x801)];
+        var o = new byte[2 + (fileEnd - CruelCrunchFormat.BasicStart)];
         o[0] = 0x01; o[1] = 0x08;
-        Array.Copy(img, 0x801, o, 2, fileEnd - 0x801);
+        Array.Copy(img, CruelCrunchFormat.BasicStart, o, 2, fileEnd - CruelCrunchFormat.BasicStart);
         return o;
     }
 

@@ -46,10 +46,10 @@ public static class CruelCrunchDecompressor
     private static byte[]? Layout(byte[] prg, bool checkLoader)
     {
         var loader = CruelCrunchFormat.Loader;
-        if (prg == null || prg.Length < 2 + loader.Length || (prg[0] | (prg[1] << 8)) != 0x801) return null;
-        if (0x801 + prg.Length - 2 > 0x10000) return null;
+        if (prg == null || prg.Length < 2 + loader.Length || (prg[0] | (prg[1] << 8)) != CruelCrunchFormat.BasicStart) return null;
+        if (CruelCrunchFormat.BasicStart + prg.Length - 2 > 0x10000) return null;
         var mem = new byte[0x10000];
-        Array.Copy(prg, 2, mem, 0x801, prg.Length - 2);
+        Array.Copy(prg, 2, mem, CruelCrunchFormat.BasicStart, prg.Length - 2);
         int hiCD = mem[0x815] | (mem[0x816] << 8);
         if (hiCD + 256 > 0x10000) return null;
         Array.Copy(mem, hiCD, mem, CruelCrunchFormat.BlockAddr, 256);
