@@ -40,7 +40,7 @@ internal static class Bb2Decompressor
             matchLen += 1;
 
             // The stored offset is distance minus one, so distance 1 repeats the last byte.
-            var start = (int)(output.Count - offset - 1);
+            var start = output.Count - offset - 1;
             if (start < 0)
             {
                 throw new InvalidDataException($"BB2: match offset {offset + 1} exceeds output size {output.Count}");

@@ -19,7 +19,7 @@ namespace SixCrunch.Commodore.TsCrunch
             int index = 0;
             // The header byte is always present, because the compressor writes one even for a
             // single token.
-            int load = (int)data[index++] + 1;
+            int load = data[index++] + 1;
 
             var output = new List<byte>(data.Length * 3);
 
