@@ -180,7 +180,7 @@ namespace SixCrunch.Commodore.TimeCruncher
             else if (mlen == 4 || mlen == 5) { em.Bits(1, 1); em.Bits(0, 1); em.Bits(mlen - 4, 1); }
             else if (mlen >= 6 && mlen <= 9) { em.Bits(1, 1); em.Bits(1, 1); em.Bits(0, 1); em.Bits(mlen - 6, 2); }
             else { em.Bits(1, 1); em.Bits(1, 1); em.Bits(1, 1); em.Bits(mlen, 8); }  // >=10: 8-bit length
-            if (rem <= 31) { em.Bits(1, 1); em.Bits(0, 1); em.Bits(rem, 5); }
+            if (rem <= 31) { em.Bits(1, 1); em.Bits(0, 1); em.Bits(rem, CbBits); }
             else if (rem <= 287) { em.Bits(0, 1); em.Bits(rem - CaBase, CaBits); }
             else { em.Bits(1, 1); em.Bits(1, 1); em.Bits(rem - CcBase, CcBits); }
         }

@@ -200,7 +200,7 @@ namespace SixCrunch.Commodore.TimeCruncher
                             int extent = 2;
                             // Growth stops at 255, which is MaxMatch.
                             while (j - extent >= 0 && j - extent + dist <= n - 1
-                                   && t[j - extent] == t[j - extent + dist] && extent < 255)
+                                   && t[j - extent] == t[j - extent + dist] && extent < MaxMatch)
                                 extent++;
                             // The source must not overlap the bytes being produced, so the match is cut to dist.
                             if (dist < extent) extent = dist;
@@ -212,7 +212,7 @@ namespace SixCrunch.Commodore.TimeCruncher
                     }
                 }
 
-                if (bestLen >= 2 && bestDist >= bestLen)
+                if (bestLen >= MinMatch && bestDist >= bestLen)
                 {
                     toks.Add(Tok.M(bestDist, bestLen));
                     j -= bestLen;
