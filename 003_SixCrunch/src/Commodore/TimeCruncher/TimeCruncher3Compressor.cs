@@ -40,8 +40,8 @@ namespace SixCrunch.Commodore.TimeCruncher
             int tab = -1;
             for (int h = 0x0805; h < 0x0880; h++)
             {
-                bool ldx = mem[h] == 0xBD && mem[h+3] == 0x9D, ldy = mem[h] == 0xB9 && mem[h+3] == 0x99;
-                if ((ldx || ldy) && ((mem[h+4] | mem[h+5] << 8) == 0x00F8 || (mem[h+4] | mem[h+5] << 8) == 0x00F9))
+                bool absX = mem[h] == 0xBD && mem[h+3] == 0x9D, absY = mem[h] == 0xB9 && mem[h+3] == 0x99;
+                if ((absX || absY) && ((mem[h+4] | mem[h+5] << 8) == 0x00F8 || (mem[h+4] | mem[h+5] << 8) == 0x00F9))
                     tab = mem[h + 1] | mem[h + 2] << 8;
             }
             // Copy the table into zero page $F8.. as the stub does.
@@ -89,9 +89,9 @@ namespace SixCrunch.Commodore.TimeCruncher
             {
                 byte[] b = em.Pack();
                 // Try each relocation target in turn; the first layout that round-trips is returned.
-                foreach (int threshold in new[] { 2024, 1280, 1024, 768, 544 })
+                foreach (int relocDst in new[] { 2024, 1280, 1024, 768, 544 })
                 {
-                    byte[] pb = Build(b, dest0, threshold);
+                    byte[] pb = Build(b, dest0, relocDst);
                     if (TimeCruncher3Decompressor.TryDecompress(pb, out var got, out _) && Equal(got, prg))
                         return pb;
                 }

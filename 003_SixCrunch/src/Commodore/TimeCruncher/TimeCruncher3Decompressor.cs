@@ -279,14 +279,14 @@ namespace SixCrunch.Commodore.TimeCruncher
             int p0 = m[252], p1 = m[253];
             int src = m[254] | (m[255] << 8);
 
-            int relSrcHi = m[2111], relDstHi = m[2110], relLim = m[2118];
+            int relDstHi = m[2111], relDstLo = m[2110], relLim = m[2118];
             int g = 0;
             do
             {
                 // The page numbers step down before each copy, so the first page copied is the one
                 // just below p1.
-                p1 = (p1 - 1) & 0xFF; relSrcHi = (relSrcHi - 1) & 0xFF;
-                int sA = (p1 << 8) | p0, dA = (relSrcHi << 8) | relDstHi;
+                p1 = (p1 - 1) & 0xFF; relDstHi = (relDstHi - 1) & 0xFF;
+                int sA = (p1 << 8) | p0, dA = (relDstHi << 8) | relDstLo;
                 for (int i = 0; i < 256; i++) m[(dA + i) & 0xFFFF] = m[(sA + i) & 0xFFFF];
                 if (p1 == relLim) break;
                 // The 512-page cap stops a relimit that p1 never reaches from looping forever.
@@ -312,8 +312,8 @@ namespace SixCrunch.Commodore.TimeCruncher
                 return tA & 0xFF;
             }
 
-            void CopyF(int mp, int nn, int np)
-            { for (int i = 0; i < np; i++) m[(mp + i) & 0xFFFF] = m[(nn + i) & 0xFFFF]; }
+            void CopyF(int to, int from, int count)
+            { for (int i = 0; i < count; i++) m[(to + i) & 0xFFFF] = m[(from + i) & 0xFFFF]; }
 
             while (!done)
             {
@@ -425,8 +425,8 @@ namespace SixCrunch.Commodore.TimeCruncher
                 consumed = (tA >> 8) & 0xFF;
                 return tA & 0xFF;
             }
-            void CopyF(int mp, int nn, int np)
-            { for (int i = 0; i < np; i++) m[(mp + i) & 0xFFFF] = m[(nn + i) & 0xFFFF]; }
+            void CopyF(int to, int from, int count)
+            { for (int i = 0; i < count; i++) m[(to + i) & 0xFFFF] = m[(from + i) & 0xFFFF]; }
 
             while (!done)
             {

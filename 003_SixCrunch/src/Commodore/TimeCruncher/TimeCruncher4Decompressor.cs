@@ -51,7 +51,7 @@ namespace SixCrunch.Commodore.TimeCruncher
             int n = Math.Min(prg.Length - 2, m.Length - load);
             Array.Copy(prg, 2, m, load, n);
 
-            bool fixedKey = IsV44Stub(m);
+            bool v44Stub = IsV44Stub(m);
 
             int zpCopySrc = -1, relocCopySrc = -1, relocCopyDst = -1;
             // Scans for LDA abs,X / STA abs,X pairs. A store to $FA is the zero-page setup copy,
@@ -123,12 +123,12 @@ namespace SixCrunch.Commodore.TimeCruncher
             // These are zero-page values after the copy: $FA is the page count to move, $FB the
             // initial bit buffer, $FC/$FD the exclusive output top and $FE/$FF the backward read
             // pointer.
-            int lo = m[0x0FA], mid = m[0x0FB];
+            int pages = m[0x0FA], bitBuf = m[0x0FB];
             int payloadEnd = m[0x0FC] | (m[0x0FD] << 8);
             int src = m[0x0FE] | (m[0x0FF] << 8);
 
             // A page count of 0 moves nothing.
-            for (int i = 0; i < lo * 256; i++)
+            for (int i = 0; i < pages * 256; i++)
                 m[(relocDst + i) & 0xffff] = m[(payloadStart + i) & 0xffff];
 
             int dest = payloadEnd;
@@ -139,14 +139,14 @@ namespace SixCrunch.Commodore.TimeCruncher
             // all 8 data bits are used. Reading below the moved payload ends the stream.
             int AslFb()
             {
-                int c = (mid >> 7) & 1;
-                mid = (mid << 1) & 0xff;
-                if (mid == 0)
+                int c = (bitBuf >> 7) & 1;
+                bitBuf = (bitBuf << 1) & 0xff;
+                if (bitBuf == 0)
                 {
                     if (src < relocDst) { done = true; return 0; }
                     int nb = m[src & 0xffff];
                     src = (src - 1) & 0xffff;
-                    mid = ((nb << 1) | 1) & 0xff;
+                    bitBuf = ((nb << 1) | 1) & 0xff;
                     return (nb >> 7) & 1;
                 }
                 return c;
@@ -263,7 +263,7 @@ namespace SixCrunch.Commodore.TimeCruncher
 
             // With the recognised fixed stub, output begins where decoding stopped. Otherwise it
             // must reach $0801.
-            int start = fixedKey ? ((dest + 1) & 0xffff) : OutputStart;
+            int start = v44Stub ? ((dest + 1) & 0xffff) : OutputStart;
             if (dest > start)
             {
                 error = "Time Cruncher v4 decode stopped at $" + dest.ToString("x4") +

@@ -47,16 +47,16 @@ namespace SixCrunch.Commodore.TimeCruncher
 
             int bodyOff = nl - 0x0F9;
             byte R(int r) { return mem[(r + bodyOff) & 0xffff]; }
-            int load2 = R(0x19B) | (R(0x19C) << 8);
+            int tablePtr = R(0x19B) | (R(0x19C) << 8);
             int relocSrc = R(0x101) | (R(0x102) << 8);
             int inPack = R(0x104) | (R(0x105) << 8);
             int end = R(0x0FE) | (R(0x0FF) << 8);
             int dest = end;
             var tab = new int[4];
-            for (int t = 0; t < 4; t++) tab[t] = R(load2 + t);
+            for (int t = 0; t < 4; t++) tab[t] = R(tablePtr + t);
             int srcPtr = R(0x0FC) | (R(0x0FD) << 8);
             int bitBuf = R(0x0FA), bitCnt = R(0x0FB);
-            int j_save = R(0x0F9);
+            int skipCount = R(0x0F9);
             // A refill above this address ends the stream.
             int srcTop = srcPtr;
 
@@ -159,7 +159,7 @@ namespace SixCrunch.Commodore.TimeCruncher
                         if (c == 1)
                         {
                             t = GetBits(t);
-                            j_save = t;
+                            skipCount = t;
                             // With bit 7 clear the value is a skip count, and no literal follows
                             // now.
                             if ((t & 0x80) == 0) continue;
@@ -177,7 +177,7 @@ namespace SixCrunch.Commodore.TimeCruncher
                 }
 
                 // While skips remain, the next token is another literal run with no match.
-                if (j_save != 0) { j_save--; continue; }
+                if (skipCount != 0) { skipCount--; continue; }
 
                 // match token
                 int xm, offs;
