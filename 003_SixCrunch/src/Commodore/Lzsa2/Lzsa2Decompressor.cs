@@ -178,41 +178,41 @@ internal static class Lzsa2Decompressor
         int maxSurplus = 0;
         bool nibbleHalfPending = false;
         int nibbleByteVal = 0;
-        // Despite its name, nibblePos is the byte read position in the packed stream.
-        int nibblePos = 0;
+        // inPos is the byte read position in the packed stream.
+        int inPos = 0;
 
-        while (nibblePos < compressed.Length)
+        while (inPos < compressed.Length)
         {
-            byte tok = compressed[nibblePos++];
+            byte tok = compressed[inPos++];
             int litTok = (tok >> 3) & 3;
             int matTok = tok & 7;
             int xyz = (tok >> 5) & 7;
 
             // Literal length
-            int litCount2 = litTok;
+            int litCount = litTok;
             if (litTok == 3)
             {
-                int extNib = ReadNibble(compressed, ref nibblePos, ref nibbleHalfPending, ref nibbleByteVal);
-                litCount2 = 3 + extNib;
+                int extNib = ReadNibble(compressed, ref inPos, ref nibbleHalfPending, ref nibbleByteVal);
+                litCount = 3 + extNib;
                 if (extNib == 15)
                 {
-                    int b = compressed[nibblePos++];
-                    if (b <= 237) litCount2 = 18 + b;
+                    int b = compressed[inPos++];
+                    if (b <= 237) litCount = 18 + b;
                     else if (b == 239)
                     {
-                        litCount2 = compressed[nibblePos] | (compressed[nibblePos + 1] << 8);
-                        nibblePos += 2;
+                        litCount = compressed[inPos] | (compressed[inPos + 1] << 8);
+                        inPos += 2;
                     }
                 }
             }
 
             // Copy literals
-            for (int i = 0; i < litCount2; i++)
+            for (int i = 0; i < litCount; i++)
             {
                 // Each literal moves both positions, so the gap is checked after every byte.
-                nibblePos++;
+                inPos++;
                 plainPos++;
-                maxSurplus = Math.Max(maxSurplus, plainPos - nibblePos);
+                maxSurplus = Math.Max(maxSurplus, plainPos - inPos);
             }
 
             // Parse offset and advance pointer (real bytes)
@@ -221,15 +221,15 @@ internal static class Lzsa2Decompressor
                 // Here the offset value does not matter; only the bytes it takes need to be
                 // skipped to keep the position right.
                 case 0: case 1:
-                    ReadNibble(compressed, ref nibblePos, ref nibbleHalfPending, ref nibbleByteVal);
+                    ReadNibble(compressed, ref inPos, ref nibbleHalfPending, ref nibbleByteVal);
                     break;
                 case 2: case 3:
-                    nibblePos++; break;
+                    inPos++; break;
                 case 4: case 5:
-                    ReadNibble(compressed, ref nibblePos, ref nibbleHalfPending, ref nibbleByteVal);
-                    nibblePos++; break;
+                    ReadNibble(compressed, ref inPos, ref nibbleHalfPending, ref nibbleByteVal);
+                    inPos++; break;
                 case 6:
-                    nibblePos += 2; break;
+                    inPos += 2; break;
                 case 7:
                     break;
             }
@@ -238,11 +238,11 @@ internal static class Lzsa2Decompressor
             int matchLen = matTok + 2;
             if (matTok == 7)
             {
-                int extNib = ReadNibble(compressed, ref nibblePos, ref nibbleHalfPending, ref nibbleByteVal);
+                int extNib = ReadNibble(compressed, ref inPos, ref nibbleHalfPending, ref nibbleByteVal);
                 matchLen = 9 + extNib;
                 if (extNib == 15)
                 {
-                    int b = compressed[nibblePos++] + 24;
+                    int b = compressed[inPos++] + 24;
                     // The EOS check comes before the range check here, unlike the decoder, but for
                     // marker 0xE8 it gives the same result.
                     if ((b & 0xFF) == 0) break; // EOS
@@ -254,15 +254,15 @@ internal static class Lzsa2Decompressor
                     {
                         // Extended: actual bytes in next 2 stream bytes, LOW byte first
                         // These are real bytes like the literals!
-                        matchLen = compressed[nibblePos] | (compressed[nibblePos + 1] << 8);
-                        nibblePos += 2;
+                        matchLen = compressed[inPos] | (compressed[inPos + 1] << 8);
+                        inPos += 2;
                     }
                 }
             }
 
             plainPos += matchLen;
             // Matches take no packed bytes, so the gap can only grow here.
-            maxSurplus = Math.Max(maxSurplus, plainPos - nibblePos);
+            maxSurplus = Math.Max(maxSurplus, plainPos - inPos);
         }
 
         return maxSurplus;
