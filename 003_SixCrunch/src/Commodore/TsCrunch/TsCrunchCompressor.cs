@@ -102,8 +102,8 @@ namespace SixCrunch.Commodore.TsCrunch
             int load = FindOptimalZero(src, n);
 
             // Build forward adjacency graph
-            var out_ = new List<Edge>[n + 1];
-            for (int i = 0; i <= n; i++) out_[i] = new List<Edge>();
+            var edges = new List<Edge>[n + 1];
+            for (int i = 0; i <= n; i++) edges[i] = new List<Edge>();
 
             // Both arrays are indexed by token length, so each length keeps only the last kind
             // written at this position. RLE overwrites LZ, then LZ2, then ZeroRun, and literals
@@ -199,7 +199,7 @@ namespace SixCrunch.Commodore.TsCrunch
                 {
                     if (!seen[sz] || sz <= 0 || pos + sz > n) continue;
                     var tok = tokens[sz];
-                    out_[pos].Add(new Edge { Dest = pos + sz, Token = tok, Cost = TokenCost(in tok) });
+                    edges[pos].Add(new Edge { Dest = pos + sz, Token = tok, Cost = TokenCost(in tok) });
                 }
             }
 
@@ -221,7 +221,7 @@ namespace SixCrunch.Commodore.TsCrunch
                 if (du != dist[u]) continue;
                 if (u == N) break;
 
-                foreach (var edge in out_[u])
+                foreach (var edge in edges[u])
                 {
                     int v  = edge.Dest;
                     long nd = dist[u] + edge.Cost;
@@ -268,7 +268,7 @@ namespace SixCrunch.Commodore.TsCrunch
             var runIndex = new int[256 + 1];
             for (int i = 0; i <= 256; i++) runIndex[i] = -1;
 
-            int x = 0, out_ = 0;
+            int x = 0, nextIndex = 0;
             // The loop stops one byte short, so a lone zero in the last byte is never counted. It
             // could not form a run of two anyway.
             while (x < len - 1)
@@ -280,7 +280,7 @@ namespace SixCrunch.Commodore.TsCrunch
                     int run = count - x;
                     if (run >= 2 && run <= 256)
                     {
-                        if (runIndex[run] < 0) runIndex[run] = out_++;
+                        if (runIndex[run] < 0) runIndex[run] = nextIndex++;
                         runs[run]++;
                     }
                     x = count; // skip past this run
