@@ -115,7 +115,7 @@ internal static class Bb2Decompressor
     // or once the value reaches 128.
     private static int ReadLength(BitReader reader)
     {
-        int nBits = 1;
+        int value = 1;
         do
         {
             if (reader.ReadBit() == 0)
@@ -124,9 +124,9 @@ internal static class Bb2Decompressor
             }
             // The leading 1 makes the count grow one bit per pair; it stops at 128 or more, so
             // values run 1..255.
-            nBits = (nBits << 1) | reader.ReadBit();
-        } while (nBits < 128);
-        return nBits;
+            value = (value << 1) | reader.ReadBit();
+        } while (value < 128);
+        return value;
     }
 
     // 2-bit tier prefix selects a bit count from {short: 3/6/8/10, long: 4/7/10/13};
