@@ -6,8 +6,8 @@ using SixCrunch.Commodore.Archives;
 namespace SixCrunch.Commodore;
 
 /// <summary>
-/// Commodore C64 ARC archive (ARC230) with its .sda self-dissolving variant
-/// (project 003). UNPACK is the faithful decoder from 6disk's cbmdisk (CSqueeze/CCrunch/CHuffman/
+/// Commodore C64 ARC archive (ARC230) with its .sda self-dissolving variant.
+/// UNPACK is the faithful decoder from 6disk's cbmdisk (CSqueeze/CCrunch/CHuffman/
 /// CLzw/CDeArc.cpp) — the reference. PACK writes stored ARC (v1) entries: a chain of uncompressed
 /// 11-byte-header entries, each its own block run. ARKIVE is a separate codec (ArkiveCodec).
 /// </summary>

@@ -6,7 +6,7 @@ using SixCrunch.Commodore.Archives;
 namespace SixCrunch.Commodore;
 
 /// <summary>
-/// Commodore C64 Arkive archive (project 003): a file-grouping archive with NO compression. A
+/// Commodore C64 Arkive archive: a file-grouping archive with NO compression. A
 /// directory of up to 255 29-byte records leads the file data. PACK builds the
 /// directory and lays the files out; UNPACK walks it. Format per the cbmdisk reference's Arkive.h
 /// and Disk::FDeArk.

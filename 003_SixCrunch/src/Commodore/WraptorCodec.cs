@@ -6,7 +6,7 @@ using SixCrunch.Commodore.Archives;
 namespace SixCrunch.Commodore;
 
 /// <summary>
-/// Wraptor archive (C64/GEOS archiver; .wra for v1/v2, .wr3 for v3) (project 003). UNPACK walks the
+/// Wraptor archive (C64/GEOS archiver; .wra for v1/v2, .wr3 for v3). UNPACK walks the
 /// records and decodes each one's bit stream; PACK writes PRG/SEQ/USR members with an LZ encoder of its own.
 /// </summary>
 /// <remarks>

@@ -6,7 +6,7 @@ using SixCrunch.Commodore.Archives;
 namespace SixCrunch.Commodore;
 
 /// <summary>
-/// C64 disk-packed ZipCode (project 003): one 35-track 1541 disk split into four files
+/// C64 disk-packed ZipCode: one 35-track 1541 disk split into four files
 /// <c>1!name</c> .. <c>4!name</c>. UNPACK rebuilds the D64 from the four parts; PACK splits a D64 into them.
 /// </summary>
 /// <remarks>
