@@ -247,7 +247,7 @@ public sealed class ArcCodec : CodecBase
             int nameLenData = Math.Min(16, _nameLen);
             if (_pos + _nameLen > _data.Length) return false;
             var name = new byte[16];
-            for (int i = 0; i < 16; i++) name[i] = 0xa0;
+            for (int i = 0; i < 16; i++) name[i] = ArchiveUtil.ShiftSpace;
             for (int i = 0; i < nameLenData; i++)
             {
                 byte nb = _data[_pos + i];

@@ -155,7 +155,7 @@ namespace SixCrunch.Commodore {
                 _buf[_bam + 2] = 0x41;                              // format id 'A'
                 _buf[_bam + 3] = 0x00;
                 Array.Copy(ArchiveUtil.EncodeName16(title ?? DefaultTitle), 0, _buf, _bam + 144, 16);   // header name off 144
-                for (int i = 0; i < 11; i++) _buf[_bam + 160 + i] = 0xA0;        // name pad + shifted spaces
+                for (int i = 0; i < 11; i++) _buf[_bam + 160 + i] = ArchiveUtil.ShiftSpace;        // name pad + shifted spaces
                 _buf[_bam + 165] = 50; _buf[_bam + 166] = 0x41;                 // DOS rev 50, 'A'
                 string d = string.IsNullOrEmpty(id) ? DefaultId : id!;
                 _buf[_bam + 162] = ArchiveUtil.FromAsciiChar(d[0]);

@@ -113,9 +113,9 @@ namespace SixCrunch.Commodore {
                     CbmFileType type = CbmFileType.Prg;
                     if (cbFileName >= 2 && _data[namePos + cbFileName - 2] == 0) type = ArchiveUtil.FileTypeFromChar((char)_data[namePos + cbFileName - 1]);
                     var name = new byte[16];
-                    for (int i = 0; i < 16; i++) name[i] = 0xA0;
+                    for (int i = 0; i < 16; i++) name[i] = ArchiveUtil.ShiftSpace;
                     for (int i = 0; i < 16 && i < cbFileName; i++) {
-                        byte b = _data[namePos + i]; if (b == 0) { for (int j = i; j < 16; j++) name[j] = 0xA0; break; }
+                        byte b = _data[namePos + i]; if (b == 0) { for (int j = i; j < 16; j++) name[j] = ArchiveUtil.ShiftSpace; break; }
                         name[i] = ArchiveUtil.FromAsciiChar((char)b);
                     }
                     int dataPos = namePos + cbFileName;

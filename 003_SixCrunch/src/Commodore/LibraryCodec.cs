@@ -160,7 +160,7 @@ public sealed class LibraryCodec : CodecBase
             var name = new byte[16];
             for (int k = 0; k < 16; k++)
             {
-                name[k] = 0xA0;
+                name[k] = ArchiveUtil.ShiftSpace;
             }
 
             int n = 0;

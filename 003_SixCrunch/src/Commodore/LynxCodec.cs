@@ -211,7 +211,7 @@ public sealed class LynxCodec : CodecBase
             var e = new Entry { Name = new byte[16] };
             for (int k = 0; k < 16; k++)
             {
-                e.Name[k] = 0xA0;
+                e.Name[k] = ArchiveUtil.ShiftSpace;
             }
 
             r.SkipLine();

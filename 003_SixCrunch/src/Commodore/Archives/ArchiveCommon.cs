@@ -125,7 +125,7 @@ internal static class ArchiveUtil
     {
         int len = raw.Length;
         // Trailing pad, NUL and space bytes are all trimmed, so names ending in spaces lose them.
-        while (len > 0 && (raw[len - 1] == 0xA0 || raw[len - 1] == 0x00 || raw[len - 1] == 0x20))
+        while (len > 0 && (raw[len - 1] == ShiftSpace || raw[len - 1] == 0x00 || raw[len - 1] == 0x20))
         {
             len--;
         }
