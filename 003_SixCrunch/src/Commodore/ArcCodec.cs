@@ -134,7 +134,7 @@ public sealed class ArcCodec : CodecBase
         if (at + HeaderSize > data.Length) return false;
         int version = data[at], mode = data[at + 1];
         int blocks = data[at + 7] | (data[at + 8] << 8);
-        return (version == 1 || version == 2) && mode <= 5 && blocks > 0;
+        return (version == 1 || version == 2) && mode <= ModeOnePass && blocks > 0;
     }
 
     // The self-extractor spans (data[4] - 6) blocks of 254 bytes.

@@ -40,9 +40,9 @@ namespace SixCrunch.Commodore {
         }
 
         private static byte[] NormalizeImage(byte[] data) {
-            if (data.Length == 174848) return data;
+            if (data.Length == D64Geometry.StandardSize) return data;
             if (data.Length == 175531) {
-                var b = new byte[174848]; Array.Copy(data, b, b.Length); return b;
+                var b = new byte[D64Geometry.StandardSize]; Array.Copy(data, b, b.Length); return b;
             }
             throw new InvalidDataException($"D64 unpack expects a 174848-byte 35-track image, got {data.Length} bytes.");
         }
@@ -101,7 +101,7 @@ namespace SixCrunch.Commodore {
             confidence = 0.0; reason = null;
             long start = input.Position;
             long len = input.Length - start;
-            if (len != 174848 && len != 175531) return false;
+            if (len != D64Geometry.StandardSize && len != 175531) return false;
 
             long bamOffset = start + D64Geometry.ByteOffset(DirTrack, 0);
             input.Position = bamOffset;
@@ -136,7 +136,7 @@ namespace SixCrunch.Commodore {
         /// <summary>Builds a 35-track 1541 image: BAM, directory and file block chains.</summary>
         private sealed class D64Image {
             private const int Tracks = 35, SectorSize = 256;
-            private readonly byte[] _buf = new byte[174848];
+            private readonly byte[] _buf = new byte[D64Geometry.StandardSize];
             private readonly int _bam = D64Geometry.ByteOffset(DirTrack, 0);
 
             public D64Image(string title, string id) {

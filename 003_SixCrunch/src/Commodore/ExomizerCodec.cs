@@ -48,7 +48,7 @@ public sealed class ExomizerCodec : CodecBase, IDetectable
             {
                 Name = "maxoutput",
                 Kind = CodecParameterKind.Integer,
-                Default = 67108864.ToString(CultureInfo.InvariantCulture),
+                Default = ExomizerDecompressor.DefaultMaxOutput.ToString(CultureInfo.InvariantCulture),
                 Description = "sanity ceiling in bytes on the decoded size; a stream that grows past it is rejected as corrupt (0 = no ceiling)",
                 AppliesToPack = false,
                 AppliesToUnpack = true,
@@ -108,7 +108,7 @@ public sealed class ExomizerCodec : CodecBase, IDetectable
 
         // The optional output ceiling (CodecOption "maxoutput"). Omitting it
         // applies a 64 MiB default; 0 explicitly disables it.
-        var maxOutput = options.GetInt("maxoutput", 67108864);
+        var maxOutput = options.GetInt("maxoutput", ExomizerDecompressor.DefaultMaxOutput);
 
         byte[] result;
         if (backward)

@@ -107,7 +107,7 @@ public sealed class SalvadorCodec : CodecBase
         {
             // Mode 0 is classic V1 Elias gamma and mode 1 is the modern inverted V2. Pack and
             // unpack must be given the same "classic" setting.
-            decoded = SalvadorDecompressor.Decompress(data, classic ? 0 : 1);
+            decoded = SalvadorDecompressor.Decompress(data, classic ? 0 : SalvadorDecompressor.FlagInverted);
         }
 
         output.Write(decoded, 0, decoded.Length);
