@@ -54,8 +54,8 @@ public sealed class LibraryCodec : CodecBase
     public override void Unpack(ICodecInput input, ICodecOutput output, CodecOptions options)
     {
         RequireCapability(Descriptor.Capabilities.CanUnpack, "unpack");
-        var members = ReadAll(SingleMemberOf(input).Stream);
-        foreach (var member in Decode(members))
+        var data = ReadAll(SingleMemberOf(input).Stream);
+        foreach (var member in Decode(data))
         {
             ArchiveUtil.Emit(output, member);
         }
@@ -91,8 +91,8 @@ public sealed class LibraryCodec : CodecBase
         {
             // Names longer than 16 characters are cut here; Decode keeps at most 16 name bytes
             // anyway, so longer names would not survive a round trip.
-            var padded = name.Length > 16 ? name.Substring(0, 16) : name;
-            WriteAscii(w, padded);
+            var truncated = name.Length > 16 ? name.Substring(0, 16) : name;
+            WriteAscii(w, truncated);
             w.WriteByte((byte)'\r');
             WriteAscii(w, ArchiveUtil.TypeLetter(type).ToString());
             w.WriteByte((byte)'\r');

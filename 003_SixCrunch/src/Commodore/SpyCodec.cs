@@ -78,8 +78,8 @@ public sealed class SpyCodec : CodecBase
     public override void Unpack(ICodecInput input, ICodecOutput output, CodecOptions options)
     {
         RequireCapability(Descriptor.Capabilities.CanUnpack, "unpack");
-        var members = ReadAll(SingleMemberOf(input).Stream);
-        foreach (var member in Decode(members))
+        var data = ReadAll(SingleMemberOf(input).Stream);
+        foreach (var member in Decode(data))
         {
             ArchiveUtil.Emit(output, member);
         }
