@@ -195,12 +195,12 @@ namespace SixCrunch.Commodore {
 
                 bool Scan(int tt) {
                     int newS = origS;
-                    ulong fl = 0;   // sectors already visited on this track
+                    ulong visited = 0;   // sectors already visited on this track
                     for (int i = Sectors[tt]; i > 0; i--) {
                         if (IsFreeBlock(tt, newS)) { foundT = tt; foundS = newS; return true; }
-                        fl |= 1UL << newS;
+                        visited |= 1UL << newS;
                         newS = (newS + Interleave[tt]) % Sectors[tt];
-                        while ((fl & (1UL << newS)) != 0) {
+                        while ((visited & (1UL << newS)) != 0) {
                             if (++newS == Sectors[tt]) { newS = 0; if (i == 1) break; i--; }
                         }
                     }

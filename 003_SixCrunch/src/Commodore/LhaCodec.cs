@@ -44,13 +44,13 @@ namespace SixCrunch.Commodore {
                 var fname = new List<byte>();
                 foreach (char c in shown) fname.Add(ArchiveUtil.FromAsciiChar(c));
                 fname.Add(0); fname.Add((byte)ArchiveUtil.TypeLetter(type));
-                int fl = fname.Count, total = FixedHeader + fl;
+                int nameLength = fname.Count, total = FixedHeader + nameLength;
                 var h = new byte[total + 2];
                 h[0] = (byte)total;                          // headerLength != 0 ⇒ not end-of-stream
                 h[2] = 0x2D; h[3] = 0x6C; h[4] = 0x68; h[5] = 0x30; h[6] = 0x2D;   // "-lh0-"
                 WriteU32(h, 7, data.Length); WriteU32(h, 11, data.Length);         // compressed = uncompressed
-                h[20] = 0x00; h[21] = (byte)fl;                                     // attribute, length
-                for (int i = 0; i < fl; i++) h[FixedHeader + i] = fname[i];
+                h[20] = 0x00; h[21] = (byte)nameLength;                             // attribute, length
+                for (int i = 0; i < nameLength; i++) h[FixedHeader + i] = fname[i];
                 ushort crc = Amiga.RncCodec.Crc16(data, 0, data.Length);           // CRC-16 of the data, in the checksum
                 h[total] = (byte)crc; h[total + 1] = (byte)(crc >> 8);
                 int sum = 0;

@@ -194,14 +194,14 @@ public sealed class LynxCodec : CodecBase
             }
         }
 
-        int anzahl = r.GetNumber();
-        if (anzahl == 0)
+        int fileCount = r.GetNumber();
+        if (fileCount == 0)
         {
             throw new InvalidDataException("Lynx archive contains no files.");
         }
 
         var entries = new List<Entry>();
-        for (int j = 0; j < anzahl; j++)
+        for (int j = 0; j < fileCount; j++)
         {
             if (r.AtEnd)
             {
@@ -226,7 +226,7 @@ public sealed class LynxCodec : CodecBase
             }
 
             r.SkipLine();
-            int tmpBlocks = r.GetNumber();
+            int blocks = r.GetNumber();
             r.SkipLine();
             char t = (char)r.Next();
             e.Type = ArchiveUtil.FileTypeFromChar(t);
@@ -237,24 +237,24 @@ public sealed class LynxCodec : CodecBase
             }
 
             r.SkipLine();
-            int tmpLast = 0;
+            int lastSectorBytes = 0;
             // In the standalone form the last entry carries no last-sector count; it stays 0 and
             // the body is later taken to the end of the file.
-            if (mode != 1 || j != anzahl - 1)
+            if (mode != 1 || j != fileCount - 1)
             {
-                tmpLast = r.GetNumber();
+                lastSectorBytes = r.GetNumber();
             }
 
             // The size is (blocks - 1) * 254 + last - 1; for example, 3 blocks with a last count
             // of 101 gives 2 * 254 + 100 = 608 bytes.
-            long size = (tmpBlocks - 1) * 254L + tmpLast - 1L;
-            if (tmpBlocks == 0 || ((tmpBlocks - 1) * 254 + tmpLast) == 0)
+            long size = (blocks - 1) * 254L + lastSectorBytes - 1L;
+            if (blocks == 0 || ((blocks - 1) * 254 + lastSectorBytes) == 0)
             {
                 size = 0;
             }
 
-            e.Blocks = tmpBlocks;
-            e.LastSectorBytes = tmpLast;
+            e.Blocks = blocks;
+            e.LastSectorBytes = lastSectorBytes;
             e.Size = size;
             entries.Add(e);
         }

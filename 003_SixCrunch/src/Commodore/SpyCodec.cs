@@ -256,7 +256,7 @@ public sealed class SpyCodec : CodecBase
         int de = 3810;
         var files = new List<SpyFile>();
         bool last = false;
-        int z = 0; // loop counter
+        int records = 0; // loop counter
         // The loop reads records until one lacks the 0xFF continue marker or fewer than 31 bytes
         // remain.
         while (de + 30 < cb && !last)
@@ -294,12 +294,12 @@ public sealed class SpyCodec : CodecBase
                 Size = dataSize,
             });
 
-            z++;
+            records++;
             de += 30;
             // Records are 30 bytes of data on a 32-byte spacing, except that the eighth in a
             // sector is followed by the 2-byte sector edge; for example, the eighth record starts
             // at 3810 + 224 and the next one at 3810 + 254.
-            if (z % 8 != 0)
+            if (records % 8 != 0)
             {
                 de += 2; // records are 32 bytes apart; the 8th ends at the sector edge
             }
@@ -307,9 +307,9 @@ public sealed class SpyCodec : CodecBase
 
         // After a partial last sector, skip the unused record slots so that the data starts at the
         // next sector boundary.
-        if (z % 8 != 0)
+        if (records % 8 != 0)
         {
-            de += (8 - z % 8) * 32 - 2;
+            de += (8 - records % 8) * 32 - 2;
         }
 
         // de now points at the start of the data.
@@ -320,7 +320,7 @@ public sealed class SpyCodec : CodecBase
             long size = f.Size;
             // The offset advances by sectors computed from the directory size, at least the one
             // sector the directory counts for an empty file, matching Pack.
-            int blocksLocal = (int)Math.Max(1L, (size + 254L - 1L) / 254L);
+            int blocks = (int)Math.Max(1L, (size + 254L - 1L) / 254L);
 
             // A body that runs past the end of the image is clipped to the bytes that remain.
             if (size > 0 && offset + size > cb)
@@ -338,7 +338,7 @@ public sealed class SpyCodec : CodecBase
 
             // RecordLength is REL-only; SPY has no REL.
             yield return new ArchiveMember(nm, f.Type, body, f.Name, 0);
-            offset += blocksLocal * SD;
+            offset += blocks * SD;
         }
     }
 
