@@ -82,10 +82,10 @@ namespace SixCrunch.Commodore {
                 if (!visited.Add(track * 256 + sector)) break;
                 int p = D64Geometry.ByteOffset(track, sector);
                 int nextT = d64[p], nextS = d64[p + 1];
-                if (nextT != 0) { ms.Write(d64, p + 2, 254); track = nextT; sector = nextS; }
+                if (nextT != 0) { ms.Write(d64, p + 2, ArchiveUtil.SectorData); track = nextT; sector = nextS; }
                 else {
                     int n = nextS - 1;        // last block: sector byte holds (bytes used + 1)
-                    if (n > 0) ms.Write(d64, p + 2, Math.Min(n, 254));
+                    if (n > 0) ms.Write(d64, p + 2, Math.Min(n, ArchiveUtil.SectorData));
                     break;
                 }
             }
@@ -226,12 +226,12 @@ namespace SixCrunch.Commodore {
             /// <see cref="AllocBlock"/>.</summary>
             private void WriteInode(int track, int sector, byte[] buf, int size) {
                 int t = track, s = sector;
-                for (int o = 0; o == 0 || o < size; o += 254) {   // an empty file still takes one block
+                for (int o = 0; o == 0 || o < size; o += ArchiveUtil.SectorData) {   // an empty file still takes one block
                     int p = Off(t, s);
                     if (!AllocBlock(ref t, ref s)) throw new InvalidOperationException("D64 pack ran out of free blocks.");
-                    if (o + 254 < size) {
+                    if (o + ArchiveUtil.SectorData < size) {
                         _buf[p] = (byte)t; _buf[p + 1] = (byte)s;
-                        Array.Copy(buf, o, _buf, p + 2, 254);
+                        Array.Copy(buf, o, _buf, p + 2, ArchiveUtil.SectorData);
                     } else {                                 // final (possibly partial) block: count byte
                         _buf[p] = 0; _buf[p + 1] = (byte)(size - o + 1);
                         Array.Copy(buf, o, _buf, p + 2, size - o);

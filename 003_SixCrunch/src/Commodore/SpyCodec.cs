@@ -273,7 +273,7 @@ public sealed class SpyCodec : CodecBase
             int lastByteCount = data[de + 25];
             last = data[de + 26] != 0xFF;          // 0xFF = another entry follows
             int blocks = data[de + 28] + data[de + 29] * 256;
-            long dataSize = (blocks - 1) * 254L + lastByteCount - 1L;
+            long dataSize = (blocks - 1) * (long)SD + lastByteCount - 1L;
             if (dataSize < 0)
             {
                 dataSize = 0;
@@ -320,7 +320,7 @@ public sealed class SpyCodec : CodecBase
             long size = f.Size;
             // The offset advances by sectors computed from the directory size, at least the one
             // sector the directory counts for an empty file, matching Pack.
-            int blocks = (int)Math.Max(1L, (size + 254L - 1L) / 254L);
+            int blocks = (int)Math.Max(1L, (size + SD - 1L) / SD);
 
             // A body that runs past the end of the image is clipped to the bytes that remain.
             if (size > 0 && offset + size > cb)
