@@ -168,9 +168,8 @@ public sealed class SpyCodec : CodecBase
             image[rec + 29] = (byte)((sectors >> 8) & 0xFF);
 
             // Data: the record's sectors, tail zero-padded.
-            int dataBlocks = sectors;
             dataBytes.Write(body, 0, size);
-            for (int p = size; p < dataBlocks * SD; ++p)
+            for (int p = size; p < sectors * SD; ++p)
             {
                 dataBytes.WriteByte(0x00);
             }
