@@ -124,7 +124,7 @@ namespace SixCrunch.Commodore {
                     var outBuf = new byte[(int)cbUncompressed];
                     bool ok = true;
                     if (method == '0') {
-                        int len = (int)Math.Min(cbUncompressed, (long)(_data.Length - _pos));
+                        int len = (int)Math.Min(cbUncompressed, _data.Length - _pos);
                         Array.Copy(_data, _pos, outBuf, 0, len);
                     } else {
                         ok = DecodeLh1(outBuf);
