@@ -150,7 +150,7 @@ public sealed class CodecRegistry
         // ---- Further Commodore crunchers -------------------------------
         new Commodore.CruelCrunchCodec(),
         new Commodore.SledgeHammerCodec(),
-        // new Commodore.ByteBoilerCodec(), // pending #10
+        // new Commodore.ByteBoilerCodec(),
         new Commodore.ExplodingCodec(),
     };
 
