@@ -143,9 +143,9 @@ public sealed class ExepackCodec : CodecBase, IDetectable
             switch (data[cmd2] & 0xFE)
             {
                 case 0xB0:                      // one byte repeated
-                    byte nib = data[sb];
+                    byte fill = data[sb];
                     for (int j = 0; j < count; j++)
-                        body.Add(nib);
+                        body.Add(fill);
                     break;
                 case 0xB2:                      // a verbatim run
                     // The literals end at sb, so a count of 3 copies sb-2, sb-1 and sb, in

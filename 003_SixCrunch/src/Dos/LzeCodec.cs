@@ -87,9 +87,9 @@ public sealed class LzeCodec : CodecBase
 
         // Running out of control bits ends the loop quietly; only the length check below then
         // catches a stream cut before its end mark.
-        while (GetBit(input, ref flags, ref flagsCount, out bool haveBit))
+        while (GetBit(input, ref flags, ref flagsCount, out bool literalFlag))
         {
-            if (haveBit)
+            if (literalFlag)
             {
                 int ch = input.ReadByte();
                 if (ch < 0) break;

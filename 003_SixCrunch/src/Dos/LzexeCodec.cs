@@ -96,9 +96,9 @@ public sealed class LzexeCodec : CodecBase, IDetectable
         int loadParas = minalloc + (stackPos + 15) / 16 + 9;
 
         header[5] = (MzExe.Word(data, 5) - loadParas) & 0xFFFF;
-        int minAlloc = MzExe.Word(data, 6);
+        int maxAlloc = MzExe.Word(data, 6);
         // A max alloc of 0xFFFF means all memory and is kept as is.
-        header[6] = minAlloc == 0xFFFF ? 0xFFFF : (minAlloc - loadParas) & 0xFFFF;
+        header[6] = maxAlloc == 0xFFFF ? 0xFFFF : (maxAlloc - loadParas) & 0xFFFF;
 
         byte[] exe = MzBuilder.Build(header, relocs, decode);
         output.Write(exe, 0, exe.Length);

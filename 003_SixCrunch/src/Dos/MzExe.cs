@@ -130,12 +130,12 @@ internal static class MzBuilder
         header16[MzExe.WOverlay] = 0;
         header16[MzExe.WChecksum] = 0;
 
-        long remoteSize = bodyOffset + (long)body.Length;
+        long fileSize = bodyOffset + (long)body.Length;
         // Partial pages count as whole pages. For example, 1000 bytes gives 2 pages with a last
         // page of 1000 % 512 = 488.
-        header16[MzExe.WPages] = (int)((remoteSize + 0x1ffL) / 0x200);
+        header16[MzExe.WPages] = (int)((fileSize + 0x1ffL) / 0x200);
         // An exact multiple of 512 gives 0 here, which by MZ convention means a full last page.
-        header16[MzExe.WLastPage] = (int)(remoteSize % 0x200);
+        header16[MzExe.WLastPage] = (int)(fileSize % 0x200);
 
         // Only words 0 to 13 are written, which makes the 28-byte stock header; words 14 and 15 of
         // the array are never emitted.
