@@ -68,12 +68,12 @@ public sealed class ExepackCodec : CodecBase, IDetectable
         int[] header = new int[16];
         // The indices are MZ header word numbers: 10 is IP, 11 is CS, 8 is SP, 7 is SS, and 5 and
         // 6 are the minimum and maximum allocation.
-        header[10] = ip;
-        header[11] = cs;
-        header[8] = sp;
-        header[7] = ss;
-        header[5] = MzExe.Word(data, 5);
-        header[6] = MzExe.Word(data, 6);
+        header[MzExe.WInitIp] = ip;
+        header[MzExe.WInitCs] = cs;
+        header[MzExe.WInitSp] = sp;
+        header[MzExe.WInitSs] = ss;
+        header[MzExe.WMinAlloc] = MzExe.Word(data, MzExe.WMinAlloc);
+        header[MzExe.WMaxAlloc] = MzExe.Word(data, MzExe.WMaxAlloc);
 
         // Build fills in the layout words (signature, sizes, relocation count and offset,
         // checksum, overlay), so only the entry, stack and allocation words are set here.
@@ -243,16 +243,16 @@ public sealed class ExepackCodec : CodecBase, IDetectable
         if (MzExe.Word(data, MzExe.WSignature) != MzExe.Signature)
             return false;
 
-        if (MzExe.Word(data, 3) != 0)           // e_crlc = 0 (word at MZ offset 6)
+        if (MzExe.Word(data, MzExe.WRelocs) != 0)           // e_crlc = 0 (word at MZ offset 6)
             return false;
-        if (MzExe.Word(data, 8) != 0x80)        // e_sp  = 0x80 (word at MZ offset 16)
+        if (MzExe.Word(data, MzExe.WInitSp) != 0x80)        // e_sp  = 0x80 (word at MZ offset 16)
             return false;
 
         // POSD: (initial CS + header paragraphs) · 16, the file offset of the
         // unpacker's code segment; the stub opcode sits at POSD + IP.
-        int ip = MzExe.Word(data, 10);
+        int ip = MzExe.Word(data, MzExe.WInitIp);
         // For example, CS = 0x0100 with 0x20 header paragraphs gives POSD = 0x120·16 = 0x1200.
-        posd = (MzExe.Word(data, 11) + MzExe.Word(data, 4)) << 4;
+        posd = (MzExe.Word(data, MzExe.WInitCs) + MzExe.Word(data, MzExe.WHeaderPar)) << 4;
         // Both bytes of the opcode word have to lie inside the file.
         if (posd + ip + 1 >= data.Length)
             return false;

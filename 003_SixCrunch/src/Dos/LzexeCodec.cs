@@ -54,7 +54,7 @@ public sealed class LzexeCodec : CodecBase, IDetectable
             throw new InvalidDataException("not an LZEXE executable (\"LZ09\"/\"LZ91\" signature missing at 0x1C).");
 
         // The decompressor segment starts with the original entry point, stack and sizes.
-        int newHeader       = (MzExe.Word(data, 4) + MzExe.Word(data, 11)) << 4;      // file offset of the decompressor segment
+        int newHeader       = (MzExe.Word(data, MzExe.WHeaderPar) + MzExe.Word(data, MzExe.WInitCs)) << 4;      // file offset of the decompressor segment
         if (newHeader + 14 > data.Length)
             throw new InvalidDataException("LZEXE: decompressor segment lies beyond the end of the file.");
         int startIP         = MzExe.U16(data, newHeader);
@@ -64,7 +64,7 @@ public sealed class LzexeCodec : CodecBase, IDetectable
         int minalloc        = MzExe.U16(data, newHeader + 10);
         int stackPos        = MzExe.U16(data, newHeader + 12);
 
-        int oldHeaderParas  = MzExe.Word(data, 4);
+        int oldHeaderParas  = MzExe.Word(data, MzExe.WHeaderPar);
         int oldHeader       = oldHeaderParas << 4;
 
         // Compressed data starts right after the packed file's own header.
@@ -85,20 +85,20 @@ public sealed class LzexeCodec : CodecBase, IDetectable
         // header holds the 16-bit words of the rebuilt MZ header by word index, e.g. 10 is IP and
         // 7 is SS.
         var header = new int[16];
-        header[10] = startIP;
-        header[11] = startCS;
-        header[ 8] = startSP;
-        header[ 7] = startSS;
+        header[MzExe.WInitIp] = startIP;
+        header[MzExe.WInitCs] = startCS;
+        header[MzExe.WInitSp] = startSP;
+        header[MzExe.WInitSs] = startSS;
 
         // loadParas is the memory the decompressor needs beyond the image, e.g. minalloc 0x100 and
         // stack 0x80 give 0x100+8+9=0x111 paragraphs; it is taken back off the packed min and max
         // alloc fields.
         int loadParas = minalloc + (stackPos + 15) / 16 + 9;
 
-        header[5] = (MzExe.Word(data, 5) - loadParas) & 0xFFFF;
-        int maxAlloc = MzExe.Word(data, 6);
+        header[MzExe.WMinAlloc] = (MzExe.Word(data, MzExe.WMinAlloc) - loadParas) & 0xFFFF;
+        int maxAlloc = MzExe.Word(data, MzExe.WMaxAlloc);
         // A max alloc of 0xFFFF means all memory and is kept as is.
-        header[6] = maxAlloc == 0xFFFF ? 0xFFFF : (maxAlloc - loadParas) & 0xFFFF;
+        header[MzExe.WMaxAlloc] = maxAlloc == 0xFFFF ? 0xFFFF : (maxAlloc - loadParas) & 0xFFFF;
 
         byte[] exe = MzBuilder.Build(header, relocs, decode);
         output.Write(exe, 0, exe.Length);
@@ -229,10 +229,10 @@ public sealed class LzexeCodec : CodecBase, IDetectable
     {
         isV91 = false;
         if (data.Length < 32) return false;
-        if (MzExe.Word(data, 0) != 0x5A4D) return false;       // "MZ"
+        if (MzExe.Word(data, MzExe.WSignature) != MzExe.Signature) return false;       // "MZ"
         // The packed file has no relocations of its own; the v0.91 ones live in the stub.
-        if (MzExe.Word(data, 3) != 0) return false;            // no relocations in the packed file
-        if (MzExe.Word(data, 12) != 0x1C) return false;        // relocation table offset
+        if (MzExe.Word(data, MzExe.WRelocs) != 0) return false;            // no relocations in the packed file
+        if (MzExe.Word(data, MzExe.WRelocOfs) != 0x1C) return false;        // relocation table offset
         if (MzExe.Word(data, 14) != SigLz) return false;
 
         // Words 14 and 15 span bytes 28 to 31, giving the "LZ" and the version digits as

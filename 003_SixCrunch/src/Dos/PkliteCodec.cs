@@ -241,7 +241,7 @@ public sealed class PkliteCodec : CodecBase, IDetectable
 
         byte[] header = ReadAll(input);
         if (header.Length < 32) return false;
-        if (MzExe.Word(header, 0) != 0x5A4D) return false;
+        if (MzExe.Word(header, MzExe.WSignature) != MzExe.Signature) return false;
 
         ReadOnlySpan<byte> matcher = "PKLITE"u8;
         // Only the first 0x200 bytes plus the length of the string are searched.
