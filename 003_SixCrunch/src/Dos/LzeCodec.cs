@@ -145,7 +145,7 @@ public sealed class LzeCodec : CodecBase
                 if (dist < 0) throw new EndOfStreamException("truncated LZE short distance.");
                 // The distance byte holds 256 minus the distance, so 255 means one byte back and 0
                 // means 256 back.
-                offset = r - (256 - dist);
+                offset = r - (MaxShortDist - dist);
             }
 
             // Bytes are copied one at a time through the ring so a match may overlap what it is
