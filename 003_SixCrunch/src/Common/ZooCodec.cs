@@ -31,17 +31,16 @@ public sealed class ZooCodec : CodecBase, IDetectable
             throw new InvalidDataException("not a ZOO archive (magic 0xFDC4A7DC missing at offset 0x14).");
 
         // Offset 24 holds the position of the first directory entry; entries chain forward.
-        ulong pos = ReadU32(arc, 24);
+        long entry = ReadU32(arc, 24);
         int extracted = 0;
-        long entry = (long)pos;
         while (entry > 0 && entry + 51 <= arc.Length)
         {
             int e = (int)entry;
             if (ReadU32(arc, e) != ArchiveMagic)
                 break;
             byte type = arc[e + 4], method = arc[e + 5];
-            long nextDir = (long)ReadU32(arc, e + 6);
-            long posDat = (long)ReadU32(arc, e + 10);
+            long nextDir = ReadU32(arc, e + 6);
+            long posDat = ReadU32(arc, e + 10);
             int storedCrc = ReadU16(arc, e + 18);
             long sizOrg = ReadU32(arc, e + 20);
             long sizNow = ReadU32(arc, e + 24);
