@@ -160,7 +160,7 @@ public sealed class CompressCodec : CodecBase, IDetectable
             {
                 // A code that is not yet defined is the case where the code equals the next free
                 // index. Its string is the previous string plus that string's own first byte.
-                decoder.Write(code, addNew: !decoder.IsLiteral(code) ? true : false, output);
+                decoder.Write(code, addNew: !decoder.IsLiteral(code), output);
                 // The entry is added after writing, because its suffix is the first byte of the
                 // string just written.
                 decoder.Add(code);
