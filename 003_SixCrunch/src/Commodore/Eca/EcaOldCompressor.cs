@@ -103,21 +103,21 @@ public static class EcaOldCompressor
                     {
                         // $00 and $FF runs use the short forms with up to 31 per control byte; a
                         // 70-byte zero run becomes $BF, $BF, $A8.
-                        int pref = v == 0 ? 1 : 2; int ctrl = (int)Math.Min(31, need);
+                        int pref = v == 0 ? 1 : 2; int ctrl = Math.Min(31, need);
                         w.Add((byte)(0x80 | (pref << 5) | ctrl)); need -= ctrl;
                     }
                     else if (need >= 4)
                     {
                         // t is chosen so the count byte lands in 1..256; for c = 300, t = 1 and
                         // the count byte is 44, which decodes as 44 + 256.
-                        int c = (int)Math.Min(8192, need); int t = (c - 1) >> 8; int vv = c - 256 * t;
+                        int c = Math.Min(8192, need); int t = (c - 1) >> 8; int vv = c - 256 * t;
                         w.Add((byte)(0x80 | t)); w.Add((byte)(vv & 0xFF)); w.Add((byte)v); need -= c;
                     }
                     else
                     {
                         // Runs of exactly three of another value take the two-byte $E0 form
                         // instead of the three-byte long form.
-                        int c = (int)Math.Min(31, need);
+                        int c = Math.Min(31, need);
                         w.Add((byte)(0xE0 | c)); w.Add((byte)v); need -= c;
                     }
                 }
