@@ -46,7 +46,7 @@ public static class EcaCompressor
 
         // The address where the stream starts once it is moved to end at $FFFF; for example, len
         // $1000 gives $F000.
-        int bodyLen = (65536 - len) & 0xffff;
+        int streamAddr = (65536 - len) & 0xffff;
         int loadEnd = StreamStart + len;
         int srcAddr = loadEnd;
 
@@ -58,8 +58,8 @@ public static class EcaCompressor
         Array.Copy(Stub, 0, mem, Load, Stub.Length);
         mem[0x0842] = (byte)(loadAddress & 0xff);
         mem[0x0843] = (byte)(loadAddress >> 8);
-        mem[0x0844] = (byte)(bodyLen & 0xff);
-        mem[0x0845] = (byte)(bodyLen >> 8);
+        mem[0x0844] = (byte)(streamAddr & 0xff);
+        mem[0x0845] = (byte)(streamAddr >> 8);
         mem[0x0846] = (byte)(srcAddr & 0xff);
         mem[0x0847] = (byte)(srcAddr >> 8);
         Array.Copy(stream, 0, mem, StreamStart, len);
@@ -241,20 +241,20 @@ public static class EcaDecompressor
         int moveEnd = mem[zp + 4] | (mem[zp + 5] << 8);
 
         int decStart = dst;
-        var t = new byte[8];
+        var routines = new byte[8];
         // One routine byte per token group (top three bits); the switch below dispatches on these
         // values.
         for (int y = 0; y < 8; y++)
-            t[y] = mem[body + 26 + y];
+            routines[y] = mem[body + 26 + y];
 
         int rr1 = mem[body + 169];
         int rr4 = mem[body + 172];
         bool useTiles = mem[body + 164] == 0xb1;
         int tileY = mem[body + 170];
-        int rr2 = mem[body + 150];
-        int rr3 = mem[body + 220];
-        int delY = mem[body + 223];
-        int tileEnd = mem[body + 237];
+        int postMoveOp = mem[body + 150];
+        int postFromHi = mem[body + 220];
+        int postToHi = mem[body + 223];
+        int postEndHi = mem[body + 237];
 
         // move the packed data up so that it ends at $FFFF
         int moveLo = moveEnd & 0xff, moveHi = moveEnd >> 8;
@@ -280,7 +280,7 @@ public static class EcaDecompressor
             int n = tok & 31;
             src = (src + 1) & 0xffff;
 
-            switch (t[idx])
+            switch (routines[idx])
             {
                 case 150: // end
                     end = true;
@@ -372,16 +372,16 @@ public static class EcaDecompressor
                 }
                 default:
                     throw new NotSupportedException(
-                        $"ECA: unknown routine ${t[idx]:X2} for token ${tok:X2}.");
+                        $"ECA: unknown routine ${routines[idx]:X2} for token ${tok:X2}.");
             }
         }
         while (!end);
 
         int realTarget = dst;
-        if (rr2 == 0x20)
+        if (postMoveOp == 0x20)
         {
-            int fromHi = rr3;
-            int toHi = delY;
+            int fromHi = postFromHi;
+            int toHi = postToHi;
             do
             {
                 for (int i = 0; i < 256; i++)
@@ -389,12 +389,12 @@ public static class EcaDecompressor
                 fromHi = (fromHi - 1) & 0xff;
                 toHi = (toHi - 1) & 0xff;
             }
-            while (toHi != tileEnd);
+            while (toHi != postEndHi);
 
-            int pages = (delY - tileEnd) & 0xff;
-            int lowStart = (rr3 - pages + 1) << 8;
-            int highEnd = (rr3 + 1) << 8;
-            int shift = ((delY - rr3) & 0xff) << 8;
+            int pages = (postToHi - postEndHi) & 0xff;
+            int lowStart = (postFromHi - pages + 1) << 8;
+            int highEnd = (postFromHi + 1) << 8;
+            int shift = ((postToHi - postFromHi) & 0xff) << 8;
             if (lowStart <= dst && dst <= highEnd)
                 realTarget = dst + shift;
         }
