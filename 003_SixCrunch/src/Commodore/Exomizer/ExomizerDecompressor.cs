@@ -110,23 +110,23 @@ static class ExomizerDecompressor
     static void TableInit(Ctx c)
     {
         int bValue = 0;
-        int ptrBlock = 0;
-        for (int bits = 0; bits < TableSize; bits++)
+        int bitCount = 0;
+        for (int i = 0; i < TableSize; i++)
         {
             // Bases restart at 1 every 16 entries; within a group each base adds 2 to the previous
             // entry's bit count, so counts 0, 1, 2 give bases 1, 2, 4, 8.
-            if ((bits & 0xF) != 0)
-                bValue += 1 << ptrBlock;
+            if ((i & 0xF) != 0)
+                bValue += 1 << bitCount;
             else
                 bValue = 1;
 
-            c.TableLo[bits] = bValue & 0xFF;
-            c.TableHi[bits] = (bValue >> 8) & 0xFF;
+            c.TableLo[i] = bValue & 0xFF;
+            c.TableHi[i] = (bValue >> 8) & 0xFF;
 
             // The bit count is read after this entry's base is set, so it only shapes the next
             // base.
-            ptrBlock = GetBits(c, 4);
-            c.TableBi[bits] = ptrBlock;
+            bitCount = GetBits(c, 4);
+            c.TableBi[i] = bitCount;
         }
     }
 

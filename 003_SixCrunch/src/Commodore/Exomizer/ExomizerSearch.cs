@@ -126,12 +126,12 @@ internal static class ExomizerSearch
 
             for (; mp is not null; mp = mp.Next)
             {
-                int temp = 1;
+                int minLen = 1;
                 var match = new Match { Offset = mp.Offset, Len = mp.Len, Next = null };
 
                 match.Len = mp.Len;
                 // Every prefix of each match is tried; length 5 tries 5, 4, 3, 2 and 1.
-                while (match.Len >= temp)
+                while (match.Len >= minLen)
                 {
                     double bits = ExomizerOptimal.OptimalEncode(match, emd);
                     double score = totalScore + bits;
