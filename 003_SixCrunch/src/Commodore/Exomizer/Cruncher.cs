@@ -54,8 +54,7 @@ static class ExomizerEncoder
         emd.Out = null;
         emd.Init();
 
-        var analyzeBuffer = input;
-        var context = new ExomizerMatchFinder(analyzeBuffer, options.MaxLen, options.MaxOffset, options.UseImpreciseRle);
+        var context = new ExomizerMatchFinder(input, options.MaxLen, options.MaxOffset, options.UseImpreciseRle);
         emd.Out = null;
         emd.Init();
 
