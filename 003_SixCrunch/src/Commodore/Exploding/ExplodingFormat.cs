@@ -62,7 +62,7 @@ static class ExplodingFormat
             DepackerBase = entry,
         };
 
-        int at = depacker + 7;                        // past the Core sequence
+        int at = depacker + Core.Length;              // past the Core sequence
         // The tail checked below spans 17 bytes, so 18 must fit inside the 64K image.
         if (at + 18 > 0x10000) return null;
         // Expected tail shape: lda abs / pha / lda abs / bne / dec abs / dec abs / pla / rts.
@@ -181,11 +181,11 @@ static class ExplodingFormat
     /// </summary>
     static bool PatchedStub(byte[] prg, int load, int len, byte[] mem, List<(int start, int end)> regions, ref int entry)
     {
-        for (int o = 2; o + 7 + 18 <= prg.Length; o++)
+        for (int o = 2; o + Core.Length + 18 <= prg.Length; o++)
         {
             // Only a Core starting exactly at o counts, not one found later in the scanned span.
             if (Find(prg, o, o + 1 + Core.Length, Core) != o) continue;
-            int count = o + 7;
+            int count = o + Core.Length;
             if (prg[count] != 0xAD || prg[count + 4] != 0xAD) continue;
             // The second lda's operand names the relocated address of the first lda's operand
             // byte, so minus 1 is the relocated lda; e.g. load $0801, count $3E (file address
