@@ -159,12 +159,12 @@ internal static class ExplodingDecoder
                 $"Exploding depack ended at ${dst:x4} but the file's own relocation loop expects the " +
                 $"plaintext to start at ${p.RelocSource:x4} (i.e. to end at ${expect:x4}). " +
                 $"This build does not decode with the reference grammar; pass force=1 to take the output anyway.");
-        int n2 = 0x10000 - p.RelocSource;
+        int plainLen = 0x10000 - p.RelocSource;
         // The result starts with a load address so it is a .prg again.
-        var plain = new byte[2 + n2];            // load address, then the plaintext
+        var plain = new byte[2 + plainLen];      // load address, then the plaintext
         plain[0] = (byte)(p.RelocDest & 0xff);
         plain[1] = (byte)(p.RelocDest >> 8);
-        Buffer.BlockCopy(mem, p.RelocSource, plain, 2, n2);
+        Buffer.BlockCopy(mem, p.RelocSource, plain, 2, plainLen);
         return plain;
     }
 }

@@ -169,18 +169,18 @@ internal static class ExplodingEncoder
             throw new InvalidDataException("exploding: built-in template does not match the expected depacker.");
 
         int runAddress = run ?? loadAddress;
-        System.Action<int, int[]> hook = (addr, vals) =>
+        System.Action<int, int[]> patch = (addr, vals) =>
         {
             for (int i = 0; i < vals.Length; i++) tpl[(addr - TplLoad) + i] = (byte)vals[i];
         };
         // Seeds are the initial bit buffer 0x80, whose only set bit is the sentinel, followed by
         // the 16-bit stream length.
-        hook(SeedsAt, new[] { 0x80, 0xff, 0xff, n & 0xff, (n >> 8) & 0xff });
-        hook(StreamPtrAt, new[] { streamTop & 0xff, streamTop >> 8 });
-        hook(RelocSrcAt, new[] { memory & 0xff, memory >> 8 });
-        hook(RelocDstAt, new[] { loadAddress & 0xff, loadAddress >> 8 });
-        hook(RunAt, new[] { runAddress & 0xff, runAddress >> 8 });
-        for (int i = 0; i < Table.Length; i++) hook(TableAt + i, new[] { (int)Table[i] });
+        patch(SeedsAt, new[] { 0x80, 0xff, 0xff, n & 0xff, (n >> 8) & 0xff });
+        patch(StreamPtrAt, new[] { streamTop & 0xff, streamTop >> 8 });
+        patch(RelocSrcAt, new[] { memory & 0xff, memory >> 8 });
+        patch(RelocDstAt, new[] { loadAddress & 0xff, loadAddress >> 8 });
+        patch(RunAt, new[] { runAddress & 0xff, runAddress >> 8 });
+        for (int i = 0; i < Table.Length; i++) patch(TableAt + i, new[] { (int)Table[i] });
 
         var prg = new byte[2 + tpl.Length + n];
         // Load address $0801, little-endian.

@@ -88,23 +88,23 @@ static class ExplodingFormat
         if (!Seeds(prg, load, len, mem, winLo, winHi, p)) return null;
 
         // the relocation loop: ldx #0 / lda src,x / sta dest,x / inx / bne
-        int at2 = Find(mem, winLo, winHi, new byte[] { 0xA2, 0x00, 0xBD });
-        while (at2 >= 0)
+        int relocLoop = Find(mem, winLo, winHi, new byte[] { 0xA2, 0x00, 0xBD });
+        while (relocLoop >= 0)
         {
-            // F7 branches 9 bytes back from the end of the bne, i.e. to the lda at at2+2, which
+            // F7 branches 9 bytes back from the end of the bne, i.e. to the lda at relocLoop+2, which
             // makes this a one-page copy loop.
-            if (mem[at2 + 5] == 0x9D && mem[at2 + 8] == 0xE8 && mem[at2 + 9] == 0xD0 && mem[at2 + 10] == 0xF7)
+            if (mem[relocLoop + 5] == 0x9D && mem[relocLoop + 8] == 0xE8 && mem[relocLoop + 9] == 0xD0 && mem[relocLoop + 10] == 0xF7)
             {
-                p.RelocSource = mem[at2 + 3] | (mem[at2 + 4] << 8);
-                p.RelocDest = mem[at2 + 6] | (mem[at2 + 7] << 8);
+                p.RelocSource = mem[relocLoop + 3] | (mem[relocLoop + 4] << 8);
+                p.RelocDest = mem[relocLoop + 6] | (mem[relocLoop + 7] << 8);
                 break;
             }
-            at2 = Find(mem, at2 + 1, winHi, new byte[] { 0xA2, 0x00, 0xBD });
+            relocLoop = Find(mem, relocLoop + 1, winHi, new byte[] { 0xA2, 0x00, 0xBD });
         }
-        if (at2 < 0) return null;
+        if (relocLoop < 0) return null;
 
         // the first JMP after the relocation loop gives the run address; without one it is the relocation target.
-        int jmp = Find(mem, at2 + 11, Math.Min(winHi + 16, 0xFFFD), new byte[] { 0x4C });
+        int jmp = Find(mem, relocLoop + 11, Math.Min(winHi + 16, 0xFFFD), new byte[] { 0x4C });
         p.RunAddress = jmp >= 0 ? mem[jmp + 1] | (mem[jmp + 2] << 8) : p.RelocDest;
         return p;
     }
@@ -185,12 +185,12 @@ static class ExplodingFormat
         {
             // Only a Core starting exactly at o counts, not one found later in the scanned span.
             if (Find(prg, o, o + 1 + Core.Length, Core) != o) continue;
-            int count = o + Core.Length;
-            if (prg[count] != 0xAD || prg[count + 4] != 0xAD) continue;
+            int at = o + Core.Length;
+            if (prg[at] != 0xAD || prg[at + 4] != 0xAD) continue;
             // The second lda's operand names the relocated address of the first lda's operand
-            // byte, so minus 1 is the relocated lda; e.g. load $0801, count $3E (file address
+            // byte, so minus 1 is the relocated lda; e.g. load $0801, at $3E (file address
             // $083D), operand $C03E gives delta $C03D − $083D = $B800.
-            int delta = (prg[count + 5] | (prg[count + 6] << 8)) - 1 - (load + count - 2);
+            int delta = (prg[at + 5] | (prg[at + 6] << 8)) - 1 - (load + at - 2);
             // dest is the relocated address of Core.
             int dest = load + o - 2 + delta;
             // the JMP that runs the copied code — at most 512 bytes below the relocated Core
@@ -243,13 +243,13 @@ static class ExplodingFormat
             if (prg[o] != 0xA0 || prg[o + 2] != 0xB9 || prg[o + 5] != 0x99 || prg[o + 7] != 0x00 ||
                 prg[o + 8] != 0x88 || prg[o + 9] != 0xD0 || prg[o + 10] != 0xF7) continue;
             int n = prg[o + 1], cpy = prg[o + 6];
-            int fileAt_ = prg[o + 3] | (prg[o + 4] << 8);
+            int sourceAddr = prg[o + 3] | (prg[o + 4] << 8);
             // cpy+n ≥ 255 reaches $FF and cpy ≤ 250 means $FB is at or after the first byte
             // written.
             if (cpy + n < 255 || cpy >= 251) continue;   // the copy must cover $FB..$FF
             // E.g. cpy $F0, source $0900, load $0801: $FB takes the byte from $090B, which is file
             // offset $010C.
-            int fileAt = fileAt_ - load + 2 + (251 - cpy);   // file offset of the byte stored to $FB
+            int fileAt = sourceAddr - load + 2 + (251 - cpy);   // file offset of the byte stored to $FB
             if (fileAt < 2 || fileAt + 5 > prg.Length) continue;
             p.SeedSource = ExplodingSeedSource.Stub;
             p.BitBuffer = prg[fileAt];
