@@ -70,7 +70,7 @@ internal static class SledgeHammerDecoder
         byte[] img = Relocated(m, lo, lo + (0x10000 - runStart), runStart);
 
         int src = runStart;
-        int f = dest;
+        int outStart = dest;
         long written = 0;
 
         byte Fetch() { byte b = img[src]; src = (src + 1) & 0xFFFF; return b; }
@@ -81,35 +81,35 @@ internal static class SledgeHammerDecoder
         while (src >> 8 != 0 && written <= 0x10000)
         {
             byte x = Fetch();
-            int nibble = x >> 2;
+            int countField = x >> 2;
             int mode = x & 3;
             switch (mode)
             {
                 case 2:
                     // A zero count in the short forms means 256.
-                    int n = nibble != 0 ? nibble : 0x100;
+                    int n = countField != 0 ? countField : 0x100;
                     for (int i = 0; i < n; i++) { Put(Fetch()); }
                     break;
                 case 0:
-                    int r = nibble != 0 ? nibble : 0x100;
+                    int r = countField != 0 ? countField : 0x100;
                     byte fill = Fetch();
                     for (int i = 0; i < r; i++) { Put(fill); }
                     break;
                 case 3:
                     // The long forms take a 14-bit count from six command bits and the next byte.
-                    int count = (nibble << 8) | Fetch();
+                    int count = (countField << 8) | Fetch();
                     for (int i = 0; i < count; i++) { Put(Fetch()); }
                     break;
                 default:
-                    int rr = (nibble << 8) | Fetch();
-                    byte f1 = Fetch();
-                    for (int i = 0; i < rr; i++) { Put(f1); }
+                    int longRun = (countField << 8) | Fetch();
+                    byte longFill = Fetch();
+                    for (int i = 0; i < longRun; i++) { Put(longFill); }
                     break;
             }
         }
 
         // The output runs from the first dest; the final dest may have wrapped and is not used.
-        return Emit(img, f, f + written);
+        return Emit(img, outStart, outStart + written);
     }
 
     /// <summary>Copy <c>[fileStart, fileEndExclusive)</c> of the image into a clone so that it begins
@@ -217,7 +217,7 @@ internal static class SledgeHammerDecoder
 
     // When the stream opens with a run, the emitted program starts behind that run's length
     // (capped at $0800).
-    private static int Desledge(byte[] m, int start, byte marker, int startm)
+    private static int Desledge(byte[] m, int start, byte marker, int emitStart)
     {
         if (m[start] == marker)
         {
@@ -228,20 +228,20 @@ internal static class SledgeHammerDecoder
                 // the loop counts high-1 full passes, e.g. high 2, low 16 gives 272.
                 if (m[a + 3] == 0)
                 {
-                    startm += ((m[a + 1] - 1) << 8) | m[a + 2];
+                    emitStart += ((m[a + 1] - 1) << 8) | m[a + 2];
                 }
             }
             else if (m[a + 1] == 0)
             {
-                startm += m[a];
+                emitStart += m[a];
             }
             // The result is capped at $0800 before masking.
-            if (startm > 0x800)
+            if (emitStart > 0x800)
             {
-                startm = 0x800;
+                emitStart = 0x800;
             }
         }
-        return startm & 0xFFFF;
+        return emitStart & 0xFFFF;
     }
 
     /// <summary>v3.0: a list of chunks, each with its own target address. Inside a chunk, the marker

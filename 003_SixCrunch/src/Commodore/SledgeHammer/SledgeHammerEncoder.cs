@@ -49,9 +49,9 @@ internal static class SledgeHammerEncoder
         // Example: a 1000-byte stream puts the end cell at $07F0 + 1000 = $0BD8, which is where
         // the stream ends in the packed file.
         int addrEnd = 0x7F0 + fileLen;                         // stream end cell
-        // Example: mem $FC18 gives q = 256 - $FC = 4 pages.
-        int q = 256 - (mem >> 8);                              // page-copy count
-        if (q < 1 || q > 0xFF)
+        // Example: mem $FC18 gives pages = 256 - $FC = 4.
+        int pages = 256 - (mem >> 8);                          // page-copy count
+        if (pages < 1 || pages > 0xFF)
         {
             throw new System.NotSupportedException("SledgeHammer encode: relocation page count out of range.");
         }
@@ -68,7 +68,7 @@ internal static class SledgeHammerEncoder
         System.Array.Copy(template, 0, file, 2, template.Length);
         System.Array.Copy(compressed, 0, file, 2 + template.Length, fileLen);
 
-        Poke(0x82C, q);
+        Poke(0x82C, pages);
         Poke(0x8CC, effectiveAddr & 0xFF);
         Poke(0x8CD, effectiveAddr >> 8);
         Poke(0x8EA, load & 0xFF);
