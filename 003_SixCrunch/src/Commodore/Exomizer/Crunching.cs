@@ -188,14 +188,14 @@ sealed class ExomizerMatchFinder
 
             // make a comparison between match data, first try optimized match
             int len = best.Offset > 0 ? best.Len : 0;
-            int pair = rle.Index - index;
+            int offset = rle.Index - index;
             int lenc = len;
             int p2 = index + 1 - lenc;
 
-            while (lenc > 1 && buf[p2] == buf[p2 + pair])
+            while (lenc > 1 && buf[p2] == buf[p2 + offset])
             {
                 int ofsa = RleR[p2];
-                int ofsb = RleR[p2 + pair];
+                int ofsb = RleR[p2 + offset];
                 int sel = ofsa < ofsb ? ofsa : ofsb;  // find shortest run
                 // Skipping the shorter run is sound because both sides start with a byte already
                 // known to match.
@@ -206,10 +206,10 @@ sealed class ExomizerMatchFinder
             if (lenc <= 1)
             {
                 // Single-byte matches are only recorded for offsets below 17.
-                if (pair < 17)
+                if (offset < 17)
                 {
                     // cache literals too
-                    best = MatchNew(ref matches, 1, pair);
+                    best = MatchNew(ref matches, 1, offset);
                 }
 
                 // full search from the length of the best match so far
@@ -217,7 +217,7 @@ sealed class ExomizerMatchFinder
                 p2 = index - lenc;
 
                 // extend the match backwards while the bytes agree
-                while (lenc <= _maxLen && p2 >= 0 && buf[p2] == buf[p2 + pair])
+                while (lenc <= _maxLen && p2 >= 0 && buf[p2] == buf[p2 + offset])
                 {
                     lenc++;
                     p2--;
@@ -226,7 +226,7 @@ sealed class ExomizerMatchFinder
                 if (lenc > len)
                 {
                     // E.g. index 10 with p2 stopping at 6 gives length 4, bytes 7 through 10.
-                    best = MatchNew(ref matches, index - p2, pair);
+                    best = MatchNew(ref matches, index - p2, offset);
                 }
 
                 if (lenc > _maxLen) break;  // we already are as good as we can be, no need to search all the way back
